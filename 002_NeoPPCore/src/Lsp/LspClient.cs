@@ -290,7 +290,7 @@ public sealed class LspClient : IAsyncDisposable
             // failure is ignored.
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(3));
             await _rpc.RequestAsync("shutdown", null, cts.Token).ConfigureAwait(false);
-            await _rpc.NotifyAsync("exit").ConfigureAwait(false);
+            await _rpc.NotifyAsync("exit", null).ConfigureAwait(false);
         }
         catch { /* Server ist evtl. schon weg */ }
     }

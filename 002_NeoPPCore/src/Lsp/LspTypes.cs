@@ -55,3 +55,14 @@ public sealed record DocumentSymbolEntry(
     LspRange Range,
     string? Detail = null,
     IReadOnlyList<DocumentSymbolEntry>? Children = null);
+
+/// <summary>
+/// Schweregrad einer Diagnose (LSP DiagnosticSeverity).
+/// </summary>
+public enum DiagnosticSeverity
+{
+    Error = 1,
+    Warning = 2,
+    Information = 3,
+    Hint = 4,
+}

@@ -2,6 +2,15 @@ using System.Text.RegularExpressions;
 
 namespace NeoPP.Core.Tools;
 
+/// <summary>Art einer Zeile im Unterschied.</summary>
+public enum DiffKind
+{
+    Same,
+    Added,
+    Removed,
+    Changed,
+}
+
 /// <summary>Eine Zeile des Unterschieds mit Zeilennummern auf beiden Seiten.</summary>
 public sealed record DiffLine(
     DiffKind Kind,
