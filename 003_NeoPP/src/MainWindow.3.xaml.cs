@@ -268,10 +268,10 @@ public partial class MainWindow : Window, IEditorHost
         menu.Items.Add(new Separator());
         Item("Speichern", () => Save(d));
         Item("Umbenennen / Speichern unter …", () => SaveAs(d));
-        Item("Pfad kopieren", () => Clipboard.SetText(d.FilePath ?? d.DisplayName), d.FilePath != null);
+        Item("Pfad kopieren", () => Clipboard.SetText(d.FilePath ?? d.Title), d.FilePath != null);
         // The `!` relies on the item being disabled when FilePath is null.
-        Item("Im Explorer zeigen", () => RevealInExplorer(d.FilePath!), d.FilePath != null);
-        Item("Mit diesem Dokument vergleichen …", () => CompareDialog.Show(this, d));
+        Item("Im Explorer zeigen", () => Shell.Reveal(d.FilePath!), d.FilePath != null);
+        Item("Mit diesem Dokument vergleichen …", () => CompareWith(d));
         menu.IsOpen = true;
     }
 

@@ -40,7 +40,7 @@ public partial class MainWindow : Window, IEditorHost
         }
     }
 
-    internal static MenuItem CreateMenuItem(string header, Action action, string gesture = null)
+    internal static MenuItem Cmd(string header, Action action, string gesture = null)
     {
         MenuItem menuItem = new MenuItem();
         menuItem.Header = header;
@@ -174,7 +174,7 @@ partial class MainWindow
 			// The command is always listed, even when its shortcut does not parse. Only a shortcut
 			// that parses gets a key binding.
 			_plugin.Commands.Add((title, action, shortcut));
-			if (shortcut != null && MainWindow.ParseShortcut(shortcut) is (var key, var modifiers))
+			if (shortcut != null && ParseShortcut(shortcut) is (var key, var modifiers))
 			{
 				_window._pluginShortcuts.Add((key, modifiers, action));
 			}

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using NeoPP.Controls;
 using NeoPP.Core.MultiCursor;
 using NeoPP.Core.Tools;
 using NeoPP.Dialogs;
@@ -399,9 +400,9 @@ public partial class MainWindow : Window, IEditorHost
         _functions = all;
         ApplyFunctionFilter();
 
-        void Walk(IReadOnlyList<Core.Lsp.LspDocumentSymbol> symbols, int depth)
+        void Walk(IReadOnlyList<Core.Lsp.DocumentSymbolEntry> symbols, int depth)
         {
-            foreach (Core.Lsp.LspDocumentSymbol sym in symbols)
+            foreach (Core.Lsp.DocumentSymbolEntry sym in symbols)
             {
                 all.Add(new FunctionItem(sym.Name, Core.Lsp.LspClient.KindName(sym.Kind),
                     LspManager.ToOffset(doc.Editor.Document, sym.Range.Start), depth));

@@ -373,7 +373,7 @@ public sealed class LspManager
     public bool HasServer(EditorDocument doc) => ServerFor(doc)?.Client is not null;
 
     /// <summary>Code-Completion, optional nach Trigger-Zeichen.</summary>
-    public async void ShowCompletion(EditorDocument doc, string? trigger)
+    public async Task ShowCompletion(EditorDocument doc, string? trigger)
     {
         if (ServerFor(doc)?.Client is not { } client || doc.FilePath is null) return;
         var area = doc.Editor.TextArea;

@@ -21,7 +21,7 @@ public sealed class DocumentBuffer(TextDocument doc) : ITextBuffer {
     /// <summary>
     /// Line numbers are 1-based. The length excludes the delimiter, which is reported separately.
     /// </summary>
-    public (int Offset, int Length, int DelimiterLength) GetLine(int line) {
+    public (int Start, int Length, int NewlineLength) GetLine(int line) {
         var l = doc.GetLineByNumber(line); return (l.Offset, l.Length, l.DelimiterLength);
     }
     public int LineOfOffset(int offset) => doc.GetLineByOffset(Math.Clamp(offset, 0, doc.TextLength)).LineNumber;

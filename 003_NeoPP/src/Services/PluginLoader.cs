@@ -86,6 +86,8 @@ namespace NeoPP.Services
         {
             private readonly AssemblyDependencyResolver _resolver;
 
+            public PluginContext(string pluginPath) => _resolver = new AssemblyDependencyResolver(pluginPath);
+
             protected override Assembly? Load(AssemblyName name)
             {
                 // geteilte Schnittstellen-DLL — sonst sind die Typen verschieden

@@ -163,7 +163,7 @@ public static class UpdateService
             if (await CompanyBranding.CheckForUpdateAsync() is not null
                 && owner is MainWindow mw && mw.IsVisible)
             {
-                mw.StatusFlash(
+                mw.Flash(
                     $"Neues Design von {CompanyBranding.Theme?.CompanyName} geladen – " +
                     "es wird beim nächsten Start übernommen.", 8);
             }
