@@ -86,7 +86,7 @@ public sealed class DocumentCompareWindow : DialogWindow
         var (key, fallback) = kind switch
         {
             DiffKind.Added => ("SuccessColor", Colors.LimeGreen),
-            DiffKind.Removed => ("Accent3Color", Colors.IndianRed),
+            DiffKind.Removed => ("ErrorColor", Colors.IndianRed),
             DiffKind.Changed => ("WarningColor", Colors.Orange),
             _ => ("", Colors.Transparent),
         };

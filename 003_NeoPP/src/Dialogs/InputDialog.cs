@@ -26,7 +26,7 @@ public static class InputDialog
             box.TextWrapping = TextWrapping.Wrap;
             box.VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
         }
-        var error = DialogWindow.TextLine("", "Accent");
+        var error = DialogWindow.TextLine("", "Error");
         error.Visibility = Visibility.Collapsed;
         string? result = null;
         window.AddButton("OK", () =>
