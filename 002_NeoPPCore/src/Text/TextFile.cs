@@ -165,9 +165,9 @@ public static class TextFile
                 if (data[i + 1] == 0) oddNul++;
             }
             // ASCII text in UTF-16 LE puts a NUL in every odd byte. With 4096 bytes (2048 pairs),
-            // this needs more than 1024 odd NULs and fewer than 102 even ones.
-            if (oddNul > sample / 4 && evenNul < sample / 40) return (FileEncoding.Utf16LeBom, 0);
-            if (evenNul > sample / 4 && oddNul < sample / 40) return (FileEncoding.Utf16BeBom, 0);
+            // this needs more than 1024 odd NULs and at most 102 even ones; 8 bytes allow none.
+            if (oddNul > sample / 4 && evenNul <= sample / 40) return (FileEncoding.Utf16LeBom, 0);
+            if (evenNul > sample / 4 && oddNul <= sample / 40) return (FileEncoding.Utf16BeBom, 0);
         }
 
         // Empty input counts as valid UTF-8.
