@@ -389,6 +389,18 @@ public sealed class LspClient : IAsyncDisposable
         return uri;
     }
 
+    /// <summary>LSP-SymbolKind (1–26) → Anzeigename in der Funktionsliste; Unbekanntes heißt „Symbol“.</summary>
+    public static string KindName(int kind) => kind is >= 1 and <= 26
+        ? SymbolKindNames[kind - 1]
+        : "Symbol";
+
+    private static readonly string[] SymbolKindNames =
+    [
+        "Datei", "Modul", "Namespace", "Paket", "Klasse", "Methode", "Eigenschaft", "Feld", "Konstruktor",
+        "Enum", "Schnittstelle", "Funktion", "Variable", "Konstante", "Zeichenkette", "Zahl", "Wahrheitswert",
+        "Array", "Objekt", "Schlüssel", "Null", "Enum-Wert", "Struktur", "Ereignis", "Operator", "Typparameter",
+    ];
+
     /// <summary>Wendet TextEdits rückwärts an (von hinten nach vorn, sonst verrutschen die Offsets).</summary>
     public static string ApplyEdits(string text, IEnumerable<LspTextEdit> edits)
     {
