@@ -14,6 +14,7 @@ using ICSharpCode.AvalonEdit.CodeCompletion;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
 using ICSharpCode.AvalonEdit.Rendering;
+using Selection = NeoPP.Core.MultiCursor.Selection;
 
 namespace NeoPP;
 
