@@ -30,6 +30,7 @@ public sealed class TextArea : Control
     public Caret Caret { get; }
     public Selection Selection { get => _selection; set => Set(Caret.Offset, value); }
     public double SelectionCornerRadius { get; set; }
+    public bool OverstrikeMode { get; set; }
     public Brush? SelectionBrush { get; set; }
     public Pen? SelectionBorder { get; set; }
     public Brush? SelectionForeground { get; set; }

@@ -127,6 +127,9 @@ public class TextEditorOptions
     public bool EnableHyperlinks { get; set; }
     public bool RequireControlModifierForHyperlinkClick { get; set; }
     public bool ShowColumnRuler { get; set; }
+    public bool ShowSpaces { get; set; }
+    public bool ShowTabs { get; set; }
+    public bool ShowEndOfLine { get; set; }
     /// <summary>One indentation step: IndentationSize spaces, or a tab.</summary>
     public string IndentationString => ConvertTabsToSpaces ? new string(' ', IndentationSize) : "\t";
 }
