@@ -112,6 +112,7 @@ public partial class MainWindow : Window, IEditorHost
         var r = WindowState == WindowState.Normal ? new Rect(Left, Top, ActualWidth, ActualHeight) : RestoreBounds;
         (_settings.WindowLeft, _settings.WindowTop, _settings.WindowWidth, _settings.WindowHeight) = (r.Left, r.Top, r.Width, r.Height);
         _settings.WindowMaximized = WindowState == WindowState.Maximized;
+        _settings.FindInFilesFilter = FilterBox.Text;
         SaveSession(discarded);
         await _lsp.ShutdownAsync();
         _closingDone = true;
