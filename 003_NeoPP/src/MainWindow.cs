@@ -35,7 +35,7 @@ public partial class MainWindow : Window, IEditorHost
             // by offset.
             items.Add(new ResultItem(doc.FilePath, 0, 0, 0,
                 $"{doc.Title}  ({doc.DiagnosticErrors} Fehler, {doc.DiagnosticWarnings} Warnungen)", (Brush)FindResource("Accent")));
-            foreach ((int start, int end, Core.Lsp.DiagnosticSeverity severity, string message) in doc.Diagnostics.Items.OrderBy(i => i.start))
+            foreach ((int start, int end, Core.Lsp.DiagnosticSeverity severity, string message) in doc.Diagnostics.Items.OrderBy(i => i.Start))
             {
                 // Diagnostic offsets can be larger than the current text after edits, so they are
                 // clamped to the text length before GetLocation converts them to line and column.
