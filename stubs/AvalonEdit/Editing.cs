@@ -1,5 +1,6 @@
 // Stand-in for AvalonEdit's editing area (ICSharpCode.AvalonEdit.Editing), written from Neo++'s callers.
 using System.Windows.Controls;
+using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using ICSharpCode.AvalonEdit.Document;
@@ -13,16 +14,19 @@ namespace ICSharpCode.AvalonEdit.Editing;
 /// </summary>
 public sealed class TextArea : Control
 {
+    private readonly TextEditor _editor;
     private Selection _selection;
 
-    internal TextArea(TextDocument document)
+    internal TextArea(TextEditor editor)
     {
-        Document = document;
-        TextView = new TextView(document);
+        _editor = editor;
+        Document = editor.Document;
+        TextView = new TextView(Document);
         Caret = new Caret(this);
         _selection = Selection.Create(this, 0, 0);
-        document.Changed += (_, e) => Set(Shift(Caret.Offset, e),
+        Document.Changed += (_, e) => Set(Shift(Caret.Offset, e, true),
             Selection.Create(this, Shift(_selection.Start, e), Shift(_selection.End, e)));
+        AddEditingCommands();
     }
 
     public TextDocument Document { get; }
@@ -40,16 +44,30 @@ public sealed class TextArea : Control
     public event EventHandler? SelectionChanged;
 
     /// <summary>Text as if typed: TextEntering may handle it; otherwise it replaces the selection, then TextEntered follows.</summary>
-    public void PerformTextInput(string text)
-    {
-        var e = new TextCompositionEventArgs(Keyboard.PrimaryDevice, new TextComposition(InputManager.Current, this, text))
+    public void PerformTextInput(string text) =>
+        PerformTextInput(new TextCompositionEventArgs(Keyboard.PrimaryDevice, new TextComposition(InputManager.Current, this, text))
         {
             RoutedEvent = TextInputEvent,
-        };
+        });
+
+    private void PerformTextInput(TextCompositionEventArgs e)
+    {
         TextEntering?.Invoke(this, e);
         if (e.Handled) return;
-        ReplaceSelection(text);
+        ReplaceSelection(e.Text);
         TextEntered?.Invoke(this, e);
+    }
+
+    /// <summary>
+    /// Typed text goes the way of PerformTextInput. Control characters (Enter, Backspace, Escape,
+    /// Tab) are no text here: their keys reach the editing commands.
+    /// </summary>
+    protected override void OnTextInput(TextCompositionEventArgs e)
+    {
+        base.OnTextInput(e);
+        if (e.Handled || _editor.IsReadOnly || e.Text.Length == 0 || char.IsControl(e.Text[0])) return;
+        PerformTextInput(e);
+        e.Handled = true;
     }
 
     /// <summary>Puts the text in place of the selection (or at the caret) and the caret after it.</summary>
@@ -73,11 +91,115 @@ public sealed class TextArea : Control
     }
 
     // Offsets before a change stay, offsets after it move by the difference in length, offsets
-    // inside the removed text go to its start.
-    private static int Shift(int offset, DocumentChangeEventArgs e) =>
-        offset <= e.Offset ? offset
+    // inside the removed text go to its start. A caret where text is inserted ends up behind it.
+    private static int Shift(int offset, DocumentChangeEventArgs e, bool caret = false) =>
+        offset < e.Offset || offset == e.Offset && !caret ? offset
         : offset >= e.Offset + e.RemovalLength ? offset + e.InsertionLength - e.RemovalLength
         : e.Offset;
+
+    /// <summary>The document's own line break: its first line's delimiter, else the platform's.</summary>
+    internal string NewLine => Document.LineCount <= 1 ? Environment.NewLine
+        : Document.GetText(Document.GetLineByNumber(1).EndOffset, Document.GetLineByNumber(1).DelimiterLength);
+
+    // The editing commands, reached by their own key gestures and by a macro's replay.
+    private void AddEditingCommands()
+    {
+        Move(EditingCommands.MoveLeftByCharacter, EditingCommands.SelectLeftByCharacter, CharacterLeft);
+        Move(EditingCommands.MoveRightByCharacter, EditingCommands.SelectRightByCharacter, CharacterRight);
+        Move(EditingCommands.MoveLeftByWord, EditingCommands.SelectLeftByWord, WordLeft);
+        Move(EditingCommands.MoveRightByWord, EditingCommands.SelectRightByWord, WordRight);
+        Move(EditingCommands.MoveUpByLine, EditingCommands.SelectUpByLine, o => LineDown(o, -1));
+        Move(EditingCommands.MoveDownByLine, EditingCommands.SelectDownByLine, o => LineDown(o, 1));
+        Move(EditingCommands.MoveUpByPage, EditingCommands.SelectUpByPage, o => LineDown(o, -PageLines));
+        Move(EditingCommands.MoveDownByPage, EditingCommands.SelectDownByPage, o => LineDown(o, PageLines));
+        Move(EditingCommands.MoveToLineStart, EditingCommands.SelectToLineStart, o => Document.GetLineByOffset(o).Offset);
+        Move(EditingCommands.MoveToLineEnd, EditingCommands.SelectToLineEnd, o => Document.GetLineByOffset(o).EndOffset);
+        Move(EditingCommands.MoveToDocumentStart, EditingCommands.SelectToDocumentStart, _ => 0);
+        Move(EditingCommands.MoveToDocumentEnd, EditingCommands.SelectToDocumentEnd, _ => Document.TextLength);
+        Edit(EditingCommands.Backspace, () => Delete(CharacterLeft));
+        Edit(EditingCommands.Delete, () => Delete(CharacterRight));
+        Edit(EditingCommands.DeletePreviousWord, () => Delete(WordLeft));
+        Edit(EditingCommands.DeleteNextWord, () => Delete(WordRight));
+        Edit(EditingCommands.EnterParagraphBreak, () => ReplaceSelection(NewLine));
+        Edit(EditingCommands.TabForward, () => ReplaceSelection(_editor.Options.IndentationString));
+        Edit(EditingCommands.TabBackward, Unindent);
+    }
+
+    // Moves the caret to where the offset function takes it; selecting keeps the selection's anchor.
+    private void Move(RoutedUICommand move, RoutedUICommand select, Func<int, int> to)
+    {
+        CommandBindings.Add(new CommandBinding(move, (_, _) => { var o = to(Caret.Offset); Set(o, Selection.Create(this, o, o)); }));
+        CommandBindings.Add(new CommandBinding(select, (_, _) =>
+        {
+            var anchor = _selection.IsEmpty ? Caret.Offset : Caret.Offset == _selection.Start ? _selection.End : _selection.Start;
+            var o = to(Caret.Offset);
+            Set(o, Selection.Create(this, anchor, o));
+        }));
+    }
+
+    private void Edit(RoutedUICommand command, Action action) =>
+        CommandBindings.Add(new CommandBinding(command, (_, _) => action(), (_, e) => e.CanExecute = !_editor.IsReadOnly));
+
+    // Removes the selection, or else the text between the caret and where the offset function takes it.
+    private void Delete(Func<int, int> to)
+    {
+        if (!_selection.IsEmpty) { ReplaceSelection(""); return; }
+        var o = to(Caret.Offset);
+        Document.Remove(Math.Min(o, Caret.Offset), Math.Abs(o - Caret.Offset));
+    }
+
+    // A line break counts as one character.
+    private int CharacterLeft(int offset) =>
+        Document.GetLineByOffset(offset) is { PreviousLine: { } previous } line && offset == line.Offset ? previous.EndOffset : Math.Max(0, offset - 1);
+
+    private int CharacterRight(int offset) =>
+        Document.GetLineByOffset(offset) is var line && offset == line.EndOffset ? offset + line.DelimiterLength : offset + 1;
+
+    // A word is a run of letters, digits and '_', or a run of other signs; white space lies between.
+    private int WordLeft(int offset)
+    {
+        while (offset > 0 && Kind(offset - 1) == 0) offset--;
+        var kind = offset > 0 ? Kind(offset - 1) : 0;
+        while (offset > 0 && Kind(offset - 1) == kind) offset--;
+        return offset;
+    }
+
+    private int WordRight(int offset)
+    {
+        var kind = offset < Document.TextLength ? Kind(offset) : 0;
+        while (offset < Document.TextLength && Kind(offset) == kind) offset++;
+        while (offset < Document.TextLength && Kind(offset) == 0) offset++;
+        return offset;
+    }
+
+    private int Kind(int offset) => Document.GetCharAt(offset) is var c && char.IsWhiteSpace(c) ? 0 : char.IsLetterOrDigit(c) || c == '_' ? 1 : 2;
+
+    // The same column some lines up or down, or the line's end where it is shorter.
+    private int LineDown(int offset, int lines)
+    {
+        var location = Document.GetLocation(offset);
+        return Document.GetOffset(new TextLocation(location.Line + lines, location.Column));
+    }
+
+    /// <summary>As many lines as fit in the text area's height at the editor's font size.</summary>
+    private int PageLines => Math.Max(1, (int)(ActualHeight / (_editor.FontFamily.LineSpacing * _editor.FontSize)));
+
+    // Takes one indentation step (a tab, or up to IndentationSize spaces) from the front of each
+    // line that the caret or the selection touches, as one undo step.
+    private void Unindent()
+    {
+        var first = Document.GetLineByOffset(_selection.IsEmpty ? Caret.Offset : _selection.Start).LineNumber;
+        var last = Document.GetLineByOffset(_selection.IsEmpty ? Caret.Offset : _selection.End).LineNumber;
+        Document.BeginUpdate();
+        for (var number = first; number <= last; number++)
+        {
+            var line = Document.GetLineByNumber(number);
+            var text = Document.GetText(line);
+            var length = text.StartsWith('\t') ? 1 : text.Length - text.TrimStart(' ').Length;
+            Document.Remove(line.Offset, Math.Min(length, _editor.Options.IndentationSize));
+        }
+        Document.EndUpdate();
+    }
 }
 
 /// <summary>The caret: an offset, read also as line and column (from 1).</summary>

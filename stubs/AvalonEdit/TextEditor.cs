@@ -1,6 +1,8 @@
 // Stand-in for AvalonEdit's editor control (ICSharpCode.AvalonEdit), written from Neo++'s callers.
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
@@ -16,9 +18,16 @@ public class TextEditor : Control
 {
     public TextEditor()
     {
-        TextArea = new TextArea(Document);
+        TextArea = new TextArea(this);
         AddVisualChild(TextArea);
         Document.TextChanged += (_, _) => TextChanged?.Invoke(this, EventArgs.Empty);
+        // The editor's own methods on the commands' usual keys (Strg+C, X, V, Z, Y, A).
+        foreach (var (command, action) in new (RoutedUICommand, Action)[]
+        {
+            (ApplicationCommands.Copy, Copy), (ApplicationCommands.Cut, Cut), (ApplicationCommands.Paste, Paste),
+            (ApplicationCommands.Undo, Undo), (ApplicationCommands.Redo, Redo), (ApplicationCommands.SelectAll, SelectAll),
+        })
+            TextArea.CommandBindings.Add(new CommandBinding(command, (_, _) => action()));
     }
 
     public TextDocument Document { get; } = new();
@@ -26,7 +35,7 @@ public class TextEditor : Control
     public TextEditorOptions Options { get; } = new();
     public bool ShowLineNumbers { get; set; }
     public bool WordWrap { get; set; }
-    /// <summary>Blocks cutting and pasting; changes made through the document still go through.</summary>
+    /// <summary>Blocks typing, cutting, pasting and the editing commands; changes made through the document still go through.</summary>
     public bool IsReadOnly { get; set; }
     public Brush? LineNumbersForeground { get; set; }
     public IHighlightingDefinition? SyntaxHighlighting { get; set; }
@@ -77,9 +86,11 @@ public class TextEditor : Control
         Document.Remove(segment.Offset, segment.Length);
     }
 
+    /// <summary>The clipboard's line breaks become the document's own.</summary>
     public void Paste()
     {
-        if (!IsReadOnly && Clipboard.ContainsText()) TextArea.ReplaceSelection(Clipboard.GetText());
+        if (!IsReadOnly && Clipboard.ContainsText())
+            TextArea.ReplaceSelection(Regex.Replace(Clipboard.GetText(), "\r\n|\r|\n", TextArea.NewLine));
     }
 
     public void ScrollToHome() => VerticalOffset = 0;
