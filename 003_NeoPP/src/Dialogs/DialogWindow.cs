@@ -25,13 +25,16 @@ public class DialogWindow : Window
     /// <summary>Eine Breite NaN passt das Fenster auch in der Breite dem Inhalt an.</summary>
     public DialogWindow(Window? owner, string title, double width = 460)
     {
-        Owner = owner;
+        // WPF refuses an owner that has not been shown yet, as the main window while its
+        // constructor opens the files of the command line; the dialog then opens centred on the screen.
+        bool unshown = owner is not null && PresentationSource.FromVisual(owner) is null;
+        Owner = unshown ? null : owner;
         Title = title;
         Width = width;
         SizeToContent = double.IsNaN(width) ? SizeToContent.WidthAndHeight : SizeToContent.Height;
         ResizeMode = ResizeMode.NoResize;
         ShowInTaskbar = false;
-        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        WindowStartupLocation = unshown ? WindowStartupLocation.CenterScreen : WindowStartupLocation.CenterOwner;
         Themed(this);
         SetResourceReference(FontFamilyProperty, "UiFont");
         PreviewKeyDown += (_, e) =>
