@@ -219,6 +219,20 @@ public partial class MainWindow : Window, IEditorHost
         finally { _checkingDisk = false; }
     }
 
+    /// <summary>DATEI › Neu laden: a modified document asks first; a failure is reported, as in CheckDiskChanges.</summary>
+    private void ReloadActive()
+    {
+        var d = _active;
+        if (d?.FilePath is null) return;
+        try
+        {
+            if (d.IsModified && MessageDialog.Show(this, "Neu laden", $"„{d.FilePath}“ neu laden und die Änderungen hier verwerfen?",
+                    MessageBoxButton.YesNo, DialogIcon.Question) != MessageBoxResult.Yes) return;
+            d.Reload();
+        }
+        catch (Exception ex) { Flash("Neu laden: " + ex.Message, 6); }
+    }
+
     private void OnDropFiles(object sender, DragEventArgs e)
     {
         if (e.Data.GetData(DataFormats.FileDrop) is not string[] files) return;

@@ -47,7 +47,7 @@ public partial class MainWindow
             Cmd("Neu", () => NewDocument(), "Strg+N"),
             Cmd("Öffnen …", OpenDialog, "Strg+O"),
             _recentMenu,
-            Cmd("Neu laden", () => _active?.Reload()),
+            Cmd("Neu laden", ReloadActive),
             Sep(),
             Cmd("Speichern", () => { if (_active != null) Save(_active); }, "Strg+S"),
             Cmd("Speichern unter …", () => { if (_active != null) SaveAs(_active); }, "Strg+Alt+S"),
