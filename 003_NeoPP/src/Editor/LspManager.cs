@@ -305,9 +305,10 @@ public sealed class LspManager
         doc.TextChanged -= OnTextChanged;
         if (_changeTimers.Remove(doc, out var t)) t.Stop();
         // The document is removed from every server set, so a language change cannot leave it
-        // under the old server.
-        foreach (var s in _servers.Values)
-            if (s.Docs.Remove(doc) && s.Client is not null && doc.FilePath is not null)
+        // under the old server. This happens on a copy before the first await: the Attach that
+        // follows in LanguageChanged may add a server, or this document to one, meanwhile.
+        foreach (var s in _servers.Values.Where(s => s.Docs.Remove(doc)).ToList())
+            if (s.Client is not null && doc.FilePath is not null)
                 try { await s.Client.DidCloseAsync(doc.FilePath); } catch { }
     }
 
