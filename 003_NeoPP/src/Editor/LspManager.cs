@@ -30,9 +30,9 @@ public sealed class LspManager
         if (Path.IsPathRooted(command))
             return File.Exists(command) ? command : null;
 
-        // The bare name comes first, so a command that already has an extension matches as
-        // written.
-        var exts = new[] { "", ".exe", ".cmd", ".bat" };
+        // The bare name comes last: npm puts an extension-less shell script, which Windows cannot
+        // start, beside each .cmd. A command that already has an extension still matches as written.
+        var exts = new[] { ".exe", ".cmd", ".bat", "" };
         var dirs = new List<string>
         {
             Path.Combine(AppPaths.Root, "lsp"),    // mitgelieferte Server
@@ -60,7 +60,7 @@ public sealed class LspManager
         // The recursive search skips the bare name and finds only files with one of the three
         // extensions.
         if (Directory.Exists(lspRoot))
-            foreach (var ext in exts.Skip(1))
+            foreach (var ext in exts.SkipLast(1))
             {
                 var hit = Directory.EnumerateFiles(lspRoot, command + ext, SearchOption.AllDirectories).FirstOrDefault();
                 if (hit is not null) return hit;
