@@ -43,16 +43,16 @@ public partial class MainWindow : Window, IEditorHost
                 MessageBoxButton.OK, DialogIcon.Warning);
             return false;
         }
-        var language = doc.LanguageInfo;
+        var (language, oldPath) = (doc.LanguageInfo, doc.FilePath);
         try { doc.SaveTo(path); }
         catch (Exception ex)
         {
             MessageDialog.Show(this, "Speichern", ex.Message, icon: DialogIcon.Error);
             return false;
         }
-        // SaveTo recognises the language of a plain-text document from its new name; the server
-        // of the new language then gets the document instead of a didSave.
-        if (doc.LanguageInfo != language) _lsp.LanguageChanged(doc);
+        // SaveTo recognises the language of a plain-text document from its new name. After a new
+        // language or path the server closes the old path and opens the new one instead of a didSave.
+        if (doc.LanguageInfo != language || doc.FilePath != oldPath) _lsp.LanguageChanged(doc, oldPath);
         else _lsp.Saved(doc);
         PluginEvent(DocumentSaved, doc);
         Flash("Gespeichert: " + doc.FilePath);

@@ -300,22 +300,24 @@ public sealed class LspManager
         else Attach(doc);   // noch nicht angemeldet, z.B. Datei erst jetzt gespeichert
     }
 
-    public async void Detach(EditorDocument doc)
+    public async void Detach(EditorDocument doc, string? path = null)
     {
+        path ??= doc.FilePath;
         doc.TextChanged -= OnTextChanged;
         if (_changeTimers.Remove(doc, out var t)) t.Stop();
         // The document is removed from every server set, so a language change cannot leave it
         // under the old server. This happens on a copy before the first await: the Attach that
         // follows in LanguageChanged may add a server, or this document to one, meanwhile.
         foreach (var s in _servers.Values.Where(s => s.Docs.Remove(doc)).ToList())
-            if (s.Client is not null && doc.FilePath is not null)
-                try { await s.Client.DidCloseAsync(doc.FilePath); } catch { }
+            if (s.Client is not null && path is not null)
+                try { await s.Client.DidCloseAsync(path); } catch { }
     }
 
-    /// <summary>Sprache des Dokuments hat sich geändert (Save-as mit anderem Namen, Auto-Detect).</summary>
-    public void LanguageChanged(EditorDocument doc)
+    /// <summary>Sprache oder Pfad des Dokuments hat sich geändert (Save-as mit anderem Namen, Auto-Detect);
+    /// oldPath ist der Pfad, unter dem der bisherige Server es kennt.</summary>
+    public void LanguageChanged(EditorDocument doc, string? oldPath = null)
     {
-        Detach(doc);
+        Detach(doc, oldPath);
         // The new server does not clear the old server's marks, so they are reset here.
         doc.Diagnostics.Items.Clear();
         doc.DiagnosticErrors = doc.DiagnosticWarnings = 0;
