@@ -43,16 +43,16 @@ public partial class MainWindow : Window, IEditorHost
                 MessageBoxButton.OK, DialogIcon.Warning);
             return false;
         }
-        var language = doc.LanguageInfo;
+        var (language, oldPath) = (doc.LanguageInfo, doc.FilePath);
         try { doc.SaveTo(path); }
         catch (Exception ex)
         {
             MessageDialog.Show(this, "Speichern", ex.Message, icon: DialogIcon.Error);
             return false;
         }
-        // SaveTo recognises the language of a plain-text document from its new name; the server
-        // of the new language then gets the document instead of a didSave.
-        if (doc.LanguageInfo != language) _lsp.LanguageChanged(doc);
+        // SaveTo recognises the language of a plain-text document from its new name. After a new
+        // language or path the server closes the old path and opens the new one instead of a didSave.
+        if (doc.LanguageInfo != language || doc.FilePath != oldPath) _lsp.LanguageChanged(doc, oldPath);
         else _lsp.Saved(doc);
         PluginEvent(DocumentSaved, doc);
         Flash("Gespeichert: " + doc.FilePath);
@@ -217,6 +217,20 @@ public partial class MainWindow : Window, IEditorHost
             }
         }
         finally { _checkingDisk = false; }
+    }
+
+    /// <summary>DATEI › Neu laden: a modified document asks first; a failure is reported, as in CheckDiskChanges.</summary>
+    private void ReloadActive()
+    {
+        var d = _active;
+        if (d?.FilePath is null) return;
+        try
+        {
+            if (d.IsModified && MessageDialog.Show(this, "Neu laden", $"„{d.FilePath}“ neu laden und die Änderungen hier verwerfen?",
+                    MessageBoxButton.YesNo, DialogIcon.Question) != MessageBoxResult.Yes) return;
+            d.Reload();
+        }
+        catch (Exception ex) { Flash("Neu laden: " + ex.Message, 6); }
     }
 
     private void OnDropFiles(object sender, DragEventArgs e)
