@@ -162,15 +162,26 @@ public class LspClientTests
         Assert.Equal(text, (await peer.RunAsync(c => c.HoverAsync(Path, new(0, 0)), "textDocument/hover", result)).Result);
     }
 
-    [Fact]
-    public async Task Error_reply_throws_JsonRpcException()
+    [Theory]
+    [InlineData("-32601", -32601)]
+    [InlineData("\"E1\"", 0)]
+    public async Task Error_reply_throws_JsonRpcException(string code, int expected)
     {
         await using var peer = new LspPeer();
         var task = peer.Client.HoverAsync(Path, new(0, 0));
         var id = (await peer.ReadAsync())["id"]!.ToJsonString();
-        await peer.SendAsync($$"""{"jsonrpc":"2.0","id":{{id}},"error":{"code":-32601,"message":"unbekannt"} }""");
+        await peer.SendAsync($$"""{"jsonrpc":"2.0","id":{{id}},"error":{"code":{{code}},"message":"unbekannt"} }""");
         var ex = await Assert.ThrowsAsync<JsonRpcException>(() => task.WaitAsync(LspPeer.Timeout));
-        Assert.Equal((-32601, "unbekannt"), (ex.Code, ex.Message));
+        Assert.Equal((expected, "unbekannt"), (ex.Code, ex.Message));
+    }
+
+    [Fact]
+    public async Task Throwing_subscriber_skips_the_message_and_keeps_reading()
+    {
+        await using var peer = new LspPeer();
+        peer.Client.DiagnosticsPublished += (_, _) => throw new InvalidOperationException();
+        await peer.SendAsync("""{"jsonrpc":"2.0","method":"textDocument/publishDiagnostics","params":{"uri":"file:///tmp/a.cs","diagnostics":[]}}""");
+        Assert.Equal("s", (await peer.RunAsync(c => c.HoverAsync(Path, new(0, 0)), "textDocument/hover", """{"contents":"s"}""")).Result);
     }
 
     [Fact]

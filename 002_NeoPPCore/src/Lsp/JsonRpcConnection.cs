@@ -52,7 +52,9 @@ public sealed class JsonRpcConnection : IAsyncDisposable
         _pending[id] = tcs;
         var message = new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, ["method"] = method };
         if (parameters is not null) message["params"] = parameters;
-        await WriteAsync(message, ct).ConfigureAwait(false);
+        // A failed or cancelled write takes its entry out again.
+        try { await WriteAsync(message, ct).ConfigureAwait(false); }
+        catch { _pending.TryRemove(id, out _); throw; }
 
         using var registration = ct.Register(() =>
         {
@@ -116,7 +118,10 @@ public sealed class JsonRpcConnection : IAsyncDisposable
                     // losing the framing.
                     continue;
                 }
-                if (node is JsonObject message) Dispatch(message);
+                // A message that can't be dispatched, or whose subscriber throws, is skipped the
+                // same way, so one bad message does not end the loop.
+                if (node is JsonObject message)
+                    try { Dispatch(message); } catch { }
             }
         }
         catch (Exception ex) when (ex is IOException or ObjectDisposedException or OperationCanceledException)
@@ -177,8 +182,8 @@ public sealed class JsonRpcConnection : IAsyncDisposable
         {
             if (!long.TryParse(idNode!.ToString(), out var id) || !_pending.TryRemove(id, out var tcs)) return;
             if (msg["error"] is JsonObject error)
-                tcs.TrySetException(new JsonRpcException(error["code"]?.GetValue<int>() ?? 0,
-                    error["message"]?.GetValue<string>() ?? "Fehler"));
+                tcs.TrySetException(new JsonRpcException(error["code"] is JsonValue code && code.TryGetValue(out int c) ? c : 0,
+                    error["message"]?.ToString() ?? "Fehler"));
             else
                 tcs.TrySetResult(msg["result"]?.DeepClone());
             return;
