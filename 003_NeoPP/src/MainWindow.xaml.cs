@@ -238,7 +238,9 @@ public partial class MainWindow : Window, IEditorHost
   if (_active is null || BuildPattern() is not { } rx) return;
   var (s, end) = Scope(_active);
   // Matches before the scope start are found but not counted.
-  int n = rx.Matches(_active.Editor.Document.Text[..end]).Count(m => m.Index >= s);
+  int n;
+  try { n = rx.Matches(_active.Editor.Document.Text[..end]).Count(m => m.Index >= s); }
+  catch (RegexMatchTimeoutException) { FindStatus.Text = "Suche zu aufwendig (Zeitlimit)."; return; }
   FindStatus.Text = $"{n:N0} Treffer";
  }
 
@@ -281,7 +283,9 @@ public partial class MainWindow : Window, IEditorHost
   var editor = _active.Editor;
   if (editor.SelectionLength > 0)
   {
-   var m = rx.Match(editor.SelectedText);
+   Match m;
+   try { m = rx.Match(editor.SelectedText); }
+   catch (RegexMatchTimeoutException) { FindStatus.Text = "Suche zu aufwendig (Zeitlimit)."; return; }
    if (m.Success && m.Index == 0 && m.Length == editor.SelectionLength)
    {
     int start = editor.SelectionStart;
@@ -398,8 +402,14 @@ public partial class MainWindow : Window, IEditorHost
     $"„{FindBox.Text}“ in allen passenden Dateien unter\n{folder}\ndurch „{ReplaceBox.Text}“ ersetzen?\n\nDas lässt sich nicht rückgängig machen. Offene, ungespeicherte Dokumente werden nicht verändert.",
     MessageBoxButton.YesNo, DialogIcon.Warning) != MessageBoxResult.Yes) return;
   string replacement = OptRegex.IsChecked == true ? ReplaceBox.Text : ReplacementText();
-  var (files, repl) = await Task.Run(() => FindInFiles.Replace(folder, opts, replacement));
-  FindStatus.Text = $"{repl:N0} Ersetzungen in {files:N0} Dateien";
+  // As in OnSearchFiles, a bad pattern, the time limit or a failed write ends in the status line;
+  // files written before it are still reloaded.
+  try
+  {
+   var (files, repl) = await Task.Run(() => FindInFiles.Replace(folder, opts, replacement));
+   FindStatus.Text = $"{repl:N0} Ersetzungen in {files:N0} Dateien";
+  }
+  catch (Exception ex) { FindStatus.Text = ex.Message; }
   CheckDiskChanges();
  }
 
