@@ -27,8 +27,9 @@ namespace NeoPP
             /// <summary>
             /// Splits on '+' and reads tokens case-insensitively, so "Ctrl+Shift+S" gives (Key.S,
             /// Control|Shift), and the German "Strg" and "Umschalt" work as aliases. A token that
-            /// is not a modifier or a Key name is ignored. If several key tokens appear, the last
-            /// one wins. With no key at all the result is null, even if modifiers were given.
+            /// is not a modifier or a Key name is ignored; a digit stands for its number key, so
+            /// "Strg+1" gives Key.D1. If several key tokens appear, the last one wins. With no key
+            /// at all the result is null, even if modifiers were given.
             /// </summary>
             private static (System.Windows.Input.Key Key, System.Windows.Input.ModifierKeys Mod)? ParseShortcut(string s)
             {
@@ -42,7 +43,7 @@ namespace NeoPP
                         case "alt": mod |= ModifierKeys.Alt; break;
                         case "shift": case "umschalt": mod |= ModifierKeys.Shift; break;
                         default:
-                            if (Enum.TryParse(part, true, out System.Windows.Input.Key k)) key = k;
+                            if (Enum.TryParse(part.All(char.IsDigit) ? "D" + part : part, true, out System.Windows.Input.Key k)) key = k;
                             break;
                     }
                 }
