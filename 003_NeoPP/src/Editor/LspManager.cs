@@ -189,6 +189,7 @@ public sealed class LspManager
 
     private async Task StartAsync(Server server, string exe, string args, string root, LanguageInfo lang)
     {
+        LspClient? client = null;
         try
         {
             // .cmd/.bat (Node-Server wie vscode-langservers-extracted) nicht direkt startbar – über cmd
@@ -196,8 +197,8 @@ public sealed class LspManager
                         || exe.EndsWith(".bat", StringComparison.OrdinalIgnoreCase);
             // cmd.exe removes the first and last quote of a /c line that starts with a quote, so
             // the whole line is wrapped once more. Example: /c ""C:\\x\\srv.cmd" --stdio".
-            var client = isScript ? LspClient.Launch("cmd.exe", "/c \"\"" + exe + "\" " + args + "\"", root)
-                                  : LspClient.Launch(exe, args, root);
+            client = isScript ? LspClient.Launch("cmd.exe", "/c \"\"" + exe + "\" " + args + "\"", root)
+                              : LspClient.Launch(exe, args, root);
             // The handlers change documents, the text view and the state, so they are queued onto
             // the UI dispatcher.
             client.DiagnosticsPublished += (path, items) =>
@@ -226,6 +227,8 @@ public sealed class LspManager
         {
             server.State = LspState.Failed;
             server.Error = $"{lang.Name}-Server konnte nicht starten: {ex.Message}";
+            // A server that started but failed to initialize is stopped, not left running.
+            if (client is not null) await client.DisposeAsync();
         }
         // This is raised on both success and failure, so the status bar leaves "Starting".
         StateChanged?.Invoke();
