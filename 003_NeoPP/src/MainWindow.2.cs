@@ -448,9 +448,9 @@ public partial class MainWindow : Window, IEditorHost
         var doc = _active.Editor.Document;
         // Bookmarks past the end of the document are skipped.
         var lines = _active.Highlights.BookmarkLines.Where(l => l <= doc.LineCount)
-            .OrderBy(l => l).Select(l => doc.GetText(doc.GetLineByNumber(l)));
+            .OrderBy(l => l).Select(l => doc.GetText(doc.GetLineByNumber(l))).ToList();
         Clipboard.SetText(string.Join(Environment.NewLine, lines));
-        Flash($"{_active.Highlights.BookmarkLines.Count} Zeilen kopiert", 4);
+        Flash($"{lines.Count} Zeilen kopiert", 4);
     }
 
     private void ShowHashes()

@@ -90,7 +90,7 @@ namespace NeoPP.Editor
                 ? ICSharpCode.AvalonEdit.Editing.Selection.Create(area, primary.Caret, primary.Caret)
                 : ICSharpCode.AvalonEdit.Editing.Selection.Create(area, primary.Anchor, primary.Caret);
             area.Caret.BringCaretToView();
-            area.TextView.InvalidateLayer(KnownLayer.Selection);
+            area.TextView.InvalidateLayer(KnownLayer.Caret);
             Changed?.Invoke();
         }
 
@@ -98,7 +98,7 @@ namespace NeoPP.Editor
         {
             if (Secondary.Count == 0) return;
             Secondary.Clear();
-            _editor.TextArea.TextView.InvalidateLayer(KnownLayer.Selection);
+            _editor.TextArea.TextView.InvalidateLayer(KnownLayer.Caret);
             Changed?.Invoke();
         }
 

@@ -36,8 +36,9 @@ namespace NeoPP.Editor
                     // The compiled definition does not expose file extensions, so the resource is
                     // read a second time as the raw XSHD model to get them.
                     var definition = HighlightingLoader.Load(reader, HighlightingManager.Instance);
-                    var extensions = HighlightingLoader.LoadXshd(
-                        XmlReader.Create(assembly.GetManifestResourceStream(name)!)).Extensions.ToArray();
+                    using var rawStream = assembly.GetManifestResourceStream(name);
+                    using var rawReader = XmlReader.Create(rawStream!);
+                    var extensions = HighlightingLoader.LoadXshd(rawReader).Extensions.ToArray();
                     HighlightingManager.Instance.RegisterHighlighting(
                         definition.Name, extensions, definition);
                 }
