@@ -1,451 +1,502 @@
-using System;
-using System.Collections.Generic;
-using System.ComponentModel;
-using System.Globalization;
-using System.IO;
-using System.Linq;
+using ICSharpCode.AvalonEdit.Document;
+using ICSharpCode.AvalonEdit.Folding;
+using ICSharpCode.AvalonEdit.Rendering;
+using NeoPP.Core.Text;
+using NeoPP.Core.Tools;
+using NeoPP.Dialogs;
+using NeoPP.Editor;
+using NeoPP.Plugins;
+using NeoPP.Services;
+using System.Collections.ObjectModel;
 using System.Text;
-using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
 using System.Windows.Threading;
-using Microsoft.Win32;
-using ICSharpCode.AvalonEdit;
-using ICSharpCode.AvalonEdit.CodeCompletion;
-using ICSharpCode.AvalonEdit.Rendering;
-using NeoPP.Controls;
-using NeoPP.Dialogs;
-using NeoPP.Editor;
-using NeoPP.Services;
-using NeoPP.Plugins;
-using ICSharpCode.AvalonEdit.Document;
-using NeoPP.Core.Tools;
 
 namespace NeoPP;
 
 public partial class MainWindow : Window, IEditorHost
 {
- private (int Start, int End)? _selectionScope;
- private CompletionWindow? _wordCompletion;
- private bool _functionTimerHooked, _recording, _playing;
- private static readonly Key[] RecordableKeys =
- [
-  Key.A,Key.B,Key.C,Key.D,Key.E,Key.F,Key.G,Key.H,Key.I,Key.J,Key.K,Key.L,Key.M,Key.N,Key.O,Key.P,Key.Q,Key.R,Key.S,Key.T,Key.U,Key.V,Key.W,Key.X,Key.Y,Key.Z,
-  Key.D0,Key.D1,Key.D2,Key.D3,Key.D4,Key.D5,Key.D6,Key.D7,Key.D8,Key.D9,
-  Key.NumPad0,Key.NumPad1,Key.NumPad2,Key.NumPad3,Key.NumPad4,Key.NumPad5,Key.NumPad6,Key.NumPad7,Key.NumPad8,Key.NumPad9,
-  Key.F1,Key.F2,Key.F3,Key.F4,Key.F5,Key.F6,Key.F7,Key.F8,Key.F9,Key.F10,Key.F11,Key.F12,
-  Key.Space,Key.Enter,Key.Tab,Key.Back,Key.Delete,Key.Insert,
-  Key.Home,Key.End,Key.PageUp,Key.PageDown,Key.Up,Key.Down,Key.Left,Key.Right,
-  Key.Add,Key.Subtract,Key.Multiply,Key.Divide,Key.Decimal,Key.OemPeriod,Key.OemComma,Key.OemPlus,Key.OemMinus,Key.OemQuestion,Key.OemSemicolon,Key.OemQuotes,Key.OemBackslash,Key.Oem4,Key.Oem6,Key.OemTilde,Key.Oem3
- ];
+    // ---------------------------------------------------------------- state
 
- private System.Windows.Controls.MenuItem? _recentMenu, _pluginMenu;
- private System.Windows.Controls.MenuItem? _languageMenu;
- private Point _tabDragStart;
- private EditorDocument? _tabDragDoc;
- private readonly LspManager _lsp;
- private EditorDocument? _active;
- private bool _checkingDisk, _closingDone, _closingStarted;
+    private List<ResultItem> _fileResults = new();
+    private readonly StringBuilder _log = new();
+    private List<FunctionItem> _functions = new();
+    private readonly DispatcherTimer _functionTimer = new() { Interval = TimeSpan.FromMilliseconds(1200) };
+    private readonly List<MacroStep> _macro = new();
+    private readonly PluginLoader _plugins = new();
+    private readonly List<(Key key, ModifierKeys mods, Action run)> _pluginShortcuts = new();
+    private readonly AppSettings _settings = AppSettings.Load();
+    private readonly ObservableCollection<EditorDocument> _docs = new();
 
- private void ShowBottom(System.Windows.Controls.RadioButton tab)
- {
-  BottomPanel.Visibility = Visibility.Visible;
-  BottomSplitter.Visibility = Visibility.Visible;
-  // A panel collapsed or dragged below 120 is reopened at a usable height.
-  if (BottomRow.Height.Value < 120)
-   BottomRow.Height = new GridLength(tab == TabFind ? 196 : 220);
-  tab.IsChecked = true;
-  OnBottomTab(tab, new RoutedEventArgs());
- }
- private void CloseBottom()
- {
-  BottomPanel.Visibility = Visibility.Collapsed;
-  BottomSplitter.Visibility = Visibility.Collapsed;
-  BottomRow.Height = new GridLength(0);
-  ClearMarks();
-  _active?.Editor.TextArea.Focus();
- }
- private void OnCloseBottom(object sender, RoutedEventArgs e) => CloseBottom();
- private void OnBottomTab(object sender, RoutedEventArgs e)
- {
-  // Checked events can fire while the XAML is still loading, before the named parts are assigned.
-  if (FindPane is null) return;
-  FindPane.Visibility = TabFind.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
-  ResultList.Visibility = TabResults.IsChecked == true || TabProblems.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
-  LogBox.Visibility = TabLog.IsChecked == true ? Visibility.Visible : Visibility.Collapsed;
-  if (TabProblems.IsChecked == true) RenderProblems();
-  else if (TabResults.IsChecked == true) ResultList.ItemsSource = _fileResults;
- }
+    private readonly DispatcherTimer _flashTimer = new() { Interval = TimeSpan.FromSeconds(4) };
+    private readonly DispatcherTimer _backupTimer = new() { Interval = TimeSpan.FromSeconds(20) };
+    private readonly DispatcherTimer _smartTimer = new() { Interval = TimeSpan.FromMilliseconds(250) };
+    private readonly Dictionary<EditorDocument, DispatcherTimer> _foldTimers = new();
 
- private void ShowFindPanel(bool replace)
- {
-  ShowBottom(TabFind);
-  if (_active is { } d)
-  {
-   int len = d.Editor.SelectionLength;
-   // Prefill only from short single-line selections, because a longer selection is probably not
-   // meant as a search term.
-   if (len > 0 && len < 200 && !d.Editor.SelectedText.Contains('\n'))
-    FindBox.Text = d.Editor.SelectedText;
-  }
-  // Go to the replace box only when there is already something to search for.
-  var focus = replace && FindBox.Text.Length > 0 ? (Control)ReplaceBox : FindBox;
-  // Focus is deferred to input priority so it lands after the panel has been shown.
-  Dispatcher.BeginInvoke(() => { focus.Focus(); if (focus is TextBox t) t.SelectAll(); }, DispatcherPriority.Input);
- }
+    private static string BackupDir => Path.Combine(AppPaths.Root, "sicherung");
 
- private void OpenFindInFiles()
- {
-  if (string.IsNullOrWhiteSpace(FolderBox.Text))
-   FolderBox.Text = _active?.FilePath is { } p ? Path.GetDirectoryName(p) ?? "" : _settings.LastFolder;
-  ShowFindPanel(false);
- }
+    // ---------------------------------------------------------------- start
 
- private Regex? BuildPattern(bool showError = true)
- {
-  string query = FindBox.Text;
-  // An empty query yields no pattern and no error message.
-  if (query.Length == 0) return null;
-  try
-  {
-   // In pattern mode the query is used raw. In extended mode escapes are resolved first and the
-   // result is then escaped, so it still matches literally.
-   string rx = OptRegex.IsChecked == true ? query : Regex.Escape(OptExtended.IsChecked == true ? Unescape(query) : query);
-   // The group makes \b wrap the whole expression, including any alternation.
-   if (OptWord.IsChecked == true) rx = $@"\b(?:{rx})\b";
-   var opts = RegexOptions.Multiline | RegexOptions.CultureInvariant;
-   if (OptCase.IsChecked != true) opts |= RegexOptions.IgnoreCase;
-   // Every match call can throw RegexMatchTimeoutException after three seconds, so callers catch
-   // it.
-   return new Regex(rx, opts, TimeSpan.FromSeconds(3));
-  }
-  catch (ArgumentException ex)
-  {
-   if (showError) FindStatus.Text = "Ungültiger Ausdruck: " + ex.Message;
-   return null;
-  }
- }
-
- private static string Unescape(string s)
- {
-  var sb = new StringBuilder();
-  for (int i = 0; i < s.Length; i++)
-  {
-   char c = s[i];
-   // A lone backslash at the end is kept as is.
-   if (c != '\\' || i + 1 >= s.Length) { sb.Append(c); continue; }
-   char n = s[++i];
-   switch (n)
-   {
-    case 'n': sb.Append('\n'); continue;
-    case 'r': sb.Append('\r'); continue;
-    case 't': sb.Append('\t'); continue;
-    case '0': sb.Append('\0'); continue;
-    case '\\': sb.Append('\\'); continue;
-    case 'x':
-     // Needs exactly two hex digits after x. For example, \x2C gives ',' and skips both digits.
-     // With fewer digits it falls through and keeps "\x" as written.
-     if (i + 2 < s.Length && int.TryParse(s.AsSpan(i + 1, 2), NumberStyles.HexNumber, null, out int code))
-     { sb.Append((char)code); i += 2; continue; }
-     break;
-   }
-   // An unknown escape keeps its backslash, so "\q" stays "\q".
-   sb.Append('\\').Append(n);
-  }
-  return sb.ToString();
- }
-
- private string ReplacementText()
-  => OptRegex.IsChecked != true && OptExtended.IsChecked == true ? Unescape(ReplaceBox.Text) : ReplaceBox.Text;
-
- private (int Start, int End) Scope(EditorDocument d)
-  => OptSelection.IsChecked == true && _selectionScope is { } s && s.End <= d.Editor.Document.TextLength
-   ? s : (0, d.Editor.Document.TextLength);
-
- private void FindNext(bool forward)
- {
-  if (_active is not { } d) return;
-  if (FindBox.Text.Length == 0) { ShowFindPanel(false); return; }
-  var rx = BuildPattern();
-  if (rx is null) return;
-  var editor = _active.Editor;
-  string text = editor.Document.Text;
-  var (scopeStart, scopeEnd) = Scope(_active);
-  Match? hit = null;
-  try
-  {
-   if (forward)
-   {
-    // Search starts after the current selection, so pressing Find Next again moves past the hit
-    // that was just selected.
-    int from = Math.Max(scopeStart, editor.SelectionLength > 0 ? editor.SelectionStart + editor.SelectionLength : editor.CaretOffset);
-    // Matches stop at the scope end because the text is cut there. A zero-length hit is taken only
-    // past the start offset, so a pattern like ^ or \b cannot keep finding the same empty spot.
-    hit = rx.Matches(text[..scopeEnd]).FirstOrDefault(m => m.Index >= from && m.Index >= scopeStart && (m.Length > 0 || m.Index > from));
-    // Wrapping starts over at the scope start, not at the document start.
-    if (hit is null && OptWrap.IsChecked == true) hit = rx.Matches(text[..scopeEnd]).FirstOrDefault(m => m.Index >= scopeStart);
-   }
-   else
-   {
-    // Going back uses the selection start, so the selected hit itself is not found again.
-    int before = Math.Min(scopeEnd, editor.SelectionLength > 0 ? editor.SelectionStart : editor.CaretOffset);
-    hit = rx.Matches(text[..scopeEnd]).LastOrDefault(m => m.Index < before && m.Index >= scopeStart);
-    if (hit is null && OptWrap.IsChecked == true) hit = rx.Matches(text[..scopeEnd]).LastOrDefault(m => m.Index >= scopeStart);
-   }
-  }
-  catch (RegexMatchTimeoutException)
-  {
-   FindStatus.Text = "Suche zu aufwendig (Zeitlimit).";
-   return;
-  }
-  if (hit is null)
-  {
-   FindStatus.Text = "Nicht gefunden: " + FindBox.Text;
-   return;
-  }
-  editor.Select(hit.Index, hit.Length);
-  editor.TextArea.Caret.BringCaretToView();
-  FindStatus.Text = "";
- }
-
- private void OnFindKey(object sender, KeyEventArgs e)
- {
-  // Only Shift alone searches backwards. Other modifier combinations search forward.
-  if (e.Key == Key.Enter) { FindNext(Keyboard.Modifiers != ModifierKeys.Shift); e.Handled = true; }
- }
- private void OnReplaceKey(object sender, KeyEventArgs e)
- {
-  if (e.Key == Key.Enter) { ReplaceOne(); e.Handled = true; }
- }
-
- /* -- Suche im Dokument ---------------------------------------------- */
-
- private void OnFindTextChanged(object sender, TextChangedEventArgs e)
- {
-  FindStatus.Text = "";
-  // Live marking starts at two characters and stays quiet, so a half-typed pattern shows no error.
-  if (FindBox.Text.Length >= 2) MarkAll(true); else ClearMarks();
- }
- private void OnFindNext(object sender, RoutedEventArgs e) => FindNext(true);
- private void OnFindPrevious(object sender, RoutedEventArgs e) => FindNext(false);
- private void OnMarkAll(object sender, RoutedEventArgs e) => MarkAll(false);
-
- private void OnCount(object sender, RoutedEventArgs e)
- {
-  if (_active is null || BuildPattern() is not { } rx) return;
-  var (s, end) = Scope(_active);
-  // Matches before the scope start are found but not counted.
-  int n;
-  try { n = rx.Matches(_active.Editor.Document.Text[..end]).Count(m => m.Index >= s); }
-  catch (RegexMatchTimeoutException) { FindStatus.Text = "Suche zu aufwendig (Zeitlimit)."; return; }
-  FindStatus.Text = $"{n:N0} Treffer";
- }
-
- private void MarkAll(bool quiet)
- {
-  if (_active is not { } d) return;
-  var rx = BuildPattern(!quiet);
-  ClearMarks();
-  if (rx is null) return;
-  var (s, end) = Scope(d);
-  try
-  {
-   foreach (Match m in rx.Matches(d.Editor.Document.Text[..end]))
-    if (m.Index >= s && m.Length > 0)
+    public MainWindow(IReadOnlyList<string> files)
     {
-     d.Highlights.Marks.Add((m.Index, m.Length));
-     // Stops once the list passes 20,000, which bounds memory and redraw cost.
-     if (d.Highlights.Marks.Count > 20000) break;
+        InitializeComponent();
+        TabStrip.ItemsSource = _docs;
+        _lsp = new LspManager(_settings);
+        _lsp.FindDocument = p => _docs.FirstOrDefault(d => string.Equals(d.FilePath, p, StringComparison.OrdinalIgnoreCase));
+        _lsp.DiagnosticsChanged += d =>
+        {
+            if (d == _active) UpdateStatus();
+            if (TabProblems.IsChecked == true && BottomPanel.Visibility == Visibility.Visible) RenderProblems();
+        };
+        // These handlers marshal onto the dispatcher before touching the UI.
+        _lsp.StateChanged += () => Dispatcher.BeginInvoke(UpdateStatus);
+        _lsp.Log += line => Dispatcher.BeginInvoke(() => AppendLog(line));
+
+        SyntaxThemes.ApplyPalette();
+        RestoreWindow();
+        BuildMenu();
+
+        WrapToggle.IsChecked = _settings.WordWrap;
+        WhitespaceToggle.IsChecked = _settings.ShowWhitespace;
+        FunctionsToggle.IsChecked = _settings.ShowFunctionList;
+        FilterBox.Text = _settings.FindInFilesFilter;
+        OptSelection.Checked += (_, _) =>
+        {
+            var doc = _active;
+            if (doc is { } && doc.Editor.SelectionLength > 0)
+                _selectionScope = (doc.Editor.SelectionStart, doc.Editor.SelectionStart + doc.Editor.SelectionLength);
+        };
+        OptSelection.Unchecked += (_, _) => _selectionScope = null;
+        FolderBox.Text = _settings.LastFolder;
+
+        RestoreSession();
+        foreach (var f in files) OpenFile(f);
+        if (_docs.Count == 0) NewDocument();
+        // Only needed when every document so far was added without activating, for example from
+        // the restored session.
+        if (_active == null) Activate(_docs[^1]);
+
+        PreviewKeyDown += OnShortcut;
+        Drop += OnDropFiles;
+        Activated += (_, _) => CheckDiskChanges();
+        StateChanged += (_, _) => MaxButton.Content = WindowState == WindowState.Maximized ? "\uE923" : "\uE922";
+
+        // The flash timer is one-shot: it stops itself and clears the text.
+        _flashTimer.Tick += (_, _) => { _flashTimer.Stop(); FlashText.Text = ""; };
+        // The session is saved every 20 seconds while the window lives.
+        _backupTimer.Tick += (_, _) => SaveSession();
+        _backupTimer.Start();
+        _smartTimer.Tick += (_, _) => { _smartTimer.Stop(); UpdateSmartHighlight(); };
+        Loaded += (_, _) =>
+        {
+            UpdateService.CheckOnStartup(this);
+            LoadPlugins();
+            ApplySidePanel();
+        };
     }
-  }
-  catch (RegexMatchTimeoutException) { }
-  d.Editor.TextArea.TextView.InvalidateLayer(KnownLayer.Background);
-  FindStatus.Text = $"{d.Highlights.Marks.Count:N0} Treffer markiert";
- }
 
- private void ClearMarks()
- {
-  foreach (var d in _docs)
-   if (d.Highlights.Marks.Count > 0)
-   {
-    d.Highlights.Marks.Clear();
-    d.Editor.TextArea.TextView.InvalidateLayer(KnownLayer.Background);
-   }
- }
+    // ---------------------------------------------------------------- IEditorHost
 
- private void OnReplaceOne(object sender, RoutedEventArgs e) => ReplaceOne();
- private void ReplaceOne()
- {
-  if (_active is null || BuildPattern() is not { } rx) return;
-  var editor = _active.Editor;
-  if (editor.SelectionLength > 0)
-  {
-   Match m;
-   try { m = rx.Match(editor.SelectedText); }
-   catch (RegexMatchTimeoutException) { FindStatus.Text = "Suche zu aufwendig (Zeitlimit)."; return; }
-   if (m.Success && m.Index == 0 && m.Length == editor.SelectionLength)
-   {
-    int start = editor.SelectionStart;
-    // The match runs on the selected text alone, so anchors and lookarounds see the selection
-    // edges. It replaces only if the pattern covers the whole selection; any other selection is
-    // left alone and the search just moves on.
-    string repl = OptRegex.IsChecked == true ? m.Result(ReplaceBox.Text) : ReplacementText();
-    editor.Document.Replace(start, editor.SelectionLength, repl);
-    // The caret goes after the inserted text, so the next search does not match inside the
-    // replacement.
-    editor.CaretOffset = start + repl.Length;
-   }
-  }
-  FindNext(true);
- }
+    public EditorDocument? ActiveDoc => _active;
+    public IReadOnlyList<EditorDocument> Docs => _docs;
 
- private void OnReplaceAll(object sender, RoutedEventArgs e)
- {
-  if (_active is null) return;
-  int n = ReplaceAllIn(_active);
-  FindStatus.Text = $"{n:N0} ersetzt";
- }
+    // ---------------------------------------------------------------- documents
 
- private int ReplaceAllIn(EditorDocument d)
- {
-  var rx = BuildPattern();
-  if (rx is null) return 0;
-  var doc = d.Editor.Document;
-  int start, end;
-  // A selection scope applies only to the active document. Other open documents are replaced in
-  // full.
-  if (ReferenceEquals(d, _active)) (start, end) = Scope(d); else { (start, end) = (0, doc.TextLength); }
-  string text = doc.GetText(start, end - start);
-  int count = 0;
-  bool useRegex = OptRegex.IsChecked == true;
-  string plain = ReplacementText();
-  string result;
-  try
-  {
-   result = rx.Replace(text, m => { count++; return useRegex ? m.Result(ReplaceBox.Text) : plain; });
-  }
-  catch (RegexMatchTimeoutException) { FindStatus.Text = "Zeitlimit beim Ersetzen."; return 0; }
-  // The scope is rewritten in one replace, and only when something matched, so documents without
-  // hits get no edit.
-  if (count > 0) doc.Replace(start, end - start, result);
-  return count;
- }
+    private EditorDocument Add(EditorDocument doc, bool activate = true)
+    {
+        doc.ApplyTheme();
+        ApplyEditorOptions(doc);
+        doc.PropertyChanged += OnDocPropertyChanged;
+        doc.SaveRequested += d => Save(d);
+        var ta = doc.Editor.TextArea;
+        // Stopping and restarting the timer debounces smart highlighting. It runs once the caret
+        // or selection has been still for 250 ms.
+        ta.Caret.PositionChanged += (_, _) => { if (doc == _active) { UpdateStatus(); _smartTimer.Stop(); _smartTimer.Start(); } };
+        ta.SelectionChanged += (_, _) => { if (doc == _active) { UpdateStatus(); _smartTimer.Stop(); _smartTimer.Start(); } };
+        ta.TextEntered += (_, e) => OnTextEntered(doc, e);
+        ta.TextEntering += (_, e) => RecordText(e.Text);
+        ta.KeyUp += (_, e) => { if (e.Key == Key.Insert) UpdateStatus(); };
+        // Folding and the function list are rescheduled for every document, but the status bar
+        // only for the active one.
+        doc.TextChanged += d => { if (d == _active) UpdateStatus(); ScheduleFolding(d); ScheduleFunctions(d); };
+        doc.MultiCaret.Changed += () => { if (doc == _active) UpdateStatus(); };
+        AttachHover(doc);
+        _docs.Add(doc);
+        if (activate) Activate(doc);
+        _lsp.Attach(doc);
+        PluginEvent(DocumentOpened, doc);
+        return doc;
+    }
 
- private void OnReplaceAllDocs(object sender, RoutedEventArgs e)
- {
-  int total = 0, docs = 0;
-  foreach (var d in _docs)
-  {
-   int n = ReplaceAllIn(d);
-   total += n;
-   if (n > 0) docs++;
-  }
-  FindStatus.Text = $"{total:N0} ersetzt in {docs} Dokumenten";
- }
+    public EditorDocument NewDocument(string text = "", string? language = null)
+    {
+        var doc = new EditorDocument();
+        doc.Editor.Document.Text = text;
+        // Clearing the undo stack keeps the initial text from being undone back to empty.
+        doc.Editor.Document.UndoStack.ClearAll();
+        if (language != null) doc.LanguageInfo = Languages.ByName(language);
+        return Add(doc);
+    }
 
- /* -- Suche in Dateien ------------------------------------------------ */
+    public EditorDocument? OpenFile(string path, bool activate = true)
+    {
+        try
+        {
+            string full = Path.GetFullPath(path);
+            // Opening a path that is already open, compared case-insensitively as in FindDocument,
+            // only reactivates that tab.
+            var existing = _docs.FirstOrDefault(d => string.Equals(d.FilePath, full, StringComparison.OrdinalIgnoreCase));
+            if (existing != null) { if (activate) Activate(existing); return existing; }
+            if (!File.Exists(full)) { Flash("Datei nicht gefunden: " + full, 4); return null; }
+            var info = new FileInfo(full);
+            // The L suffix keeps the product in long. The threshold is 209,715,200 bytes. The MB
+            // shown is integer-divided, so a 300.9 MiB file shows as 300.
+            if (info.Length > 200L * 1024 * 1024 &&
+                MessageDialog.Show(this, "Große Datei", $"„{info.Name}“ ist {info.Length / 1024 / 1024:N0} MB groß. Trotzdem öffnen?",
+                    MessageBoxButton.YesNo, DialogIcon.Warning) != MessageBoxResult.Yes) return null;
+            using (var head = File.OpenRead(full))
+            {
+                // At most the first 8000 bytes are probed. For an empty file the probe is
+                // zero-length and the read returns at once. A file that shrinks before the read
+                // makes ReadExactly throw, which the catch reports.
+                var probe = new byte[Math.Min(8000, info.Length)];
+                head.ReadExactly(probe);
+                if (TextFile.LooksBinary(probe) &&
+                    MessageDialog.Show(this, "Binärdatei", $"„{info.Name}“ sieht nach einer Binärdatei aus. Trotzdem als Text öffnen?",
+                        MessageBoxButton.YesNo, DialogIcon.Question) != MessageBoxResult.Yes) return null;
+            }
 
- private void OnPickFolder(object sender, RoutedEventArgs e)
- {
-  var dlg = new OpenFolderDialog { Title = "Ordner für die Suche", InitialDirectory = Directory.Exists(FolderBox.Text) ? FolderBox.Text : null };
-  if (dlg.ShowDialog(this) == true) FolderBox.Text = dlg.FolderName;
- }
+            // The single empty, unnamed, unmodified tab is captured before Add, because afterwards
+            // the count is 2. It is closed only after the new tab exists, so the tab list is never
+            // empty.
+            var untitled = _docs.Count == 1 && _docs[0] is { FilePath: null, IsModified: false, Editor.Document.TextLength: 0 } ? _docs[0] : null;
 
- private FindInFiles.Options? FileOptions()
- {
-  if (FindBox.Text.Length == 0 || !Directory.Exists(FolderBox.Text))
-  {
-   FindStatus.Text = FindBox.Text.Length == 0 ? "Suchbegriff fehlt" : "Ordner gibt es nicht";
-   return null;
-  }
-  // Pattern queries are passed raw. Only plain queries in extended mode are unescaped.
-  string query = OptRegex.IsChecked == true ? FindBox.Text : (OptExtended.IsChecked == true ? Unescape(FindBox.Text) : FindBox.Text);
-  return new FindInFiles.Options(query, OptRegex.IsChecked == true, OptCase.IsChecked == true, OptWord.IsChecked == true,
-   string.IsNullOrWhiteSpace(FilterBox.Text) ? "*.*" : FilterBox.Text, true, 52428800L);
- }
+            var doc = EditorDocument.FromFile(full);
+            Add(doc, activate);
+            if (untitled != null) CloseDocument(untitled, forced: true);
+            _settings.AddRecent(full);
+            // GetDirectoryName returns null for a root path. In that case the previous folder is
+            // kept.
+            _settings.LastFolder = Path.GetDirectoryName(full) ?? _settings.LastFolder;
+            BuildRecentMenu();
+            return doc;
+        }
+        catch (Exception ex)
+        {
+            MessageDialog.Show(this, "Öffnen", ex.Message, icon: DialogIcon.Error);
+            return null;
+        }
+    }
 
- private async void OnSearchFiles(object sender, RoutedEventArgs e)
- {
-  var opts = FileOptions();
-  if (opts is null) return;
-  string folder = FolderBox.Text;
-  _settings.LastFolder = folder;
-  FindStatus.Text = "Suche läuft …";
-  try
-  {
-   var hits = await Task.Run(() => FindInFiles.Search(folder, opts));
-   var brush = (Brush)FindResource("Accent");
-   _fileResults = new List<ResultItem>();
-   foreach (var g in hits.GroupBy(h => h.Path))
-   {
-    _fileResults.Add(new ResultItem(g.Key, 0, 0, 0, $"{Path.GetRelativePath(folder, g.Key)}  ({g.Count()})", brush));
-    foreach (var h in g)
-     _fileResults.Add(new ResultItem(h.Path, h.Line, h.Column, h.Length, $"    {h.Line,6}: {h.LineText.Trim()}", null));
-   }
-   FindStatus.Text = $"{hits.Count:N0} Treffer in {hits.Select(h => h.Path).Distinct().Count():N0} Dateien";
-   ShowBottom(TabResults);
-   ResultList.ItemsSource = _fileResults;
-   ResultList.ItemTemplate = ResultTemplate();
-  }
-  catch (Exception ex) { FindStatus.Text = ex.Message; }
- }
+    public void Activate(EditorDocument doc)
+    {
+        if (_active == doc) return;
+        if (_active != null) _active.IsActive = false;
+        _active = doc;
+        doc.IsActive = true;
+        EditorHost.Content = doc.Editor;
+        EmptyHint.Visibility = Visibility.Collapsed;
+        // Focus is deferred to Input priority because the editor was just placed in EditorHost.
+        // The delegate type matches Focus returning bool.
+        Dispatcher.BeginInvoke(new Func<bool>(() => doc.Editor.TextArea.Focus()), DispatcherPriority.Input);
+        UpdateStatus();
+        RefreshFunctions();
+        BringTabIntoView(doc);
+        PluginEvent(DocumentActivated, doc);
+    }
 
- private async void OnReplaceFiles(object sender, RoutedEventArgs e)
- {
-  var opts = FileOptions();
-  if (opts is null) return;
-  string folder = FolderBox.Text;
-  if (MessageDialog.Show(this, "In Dateien ersetzen",
-    $"„{FindBox.Text}“ in allen passenden Dateien unter\n{folder}\ndurch „{ReplaceBox.Text}“ ersetzen?\n\nDas lässt sich nicht rückgängig machen. Offene, ungespeicherte Dokumente werden nicht verändert.",
-    MessageBoxButton.YesNo, DialogIcon.Warning) != MessageBoxResult.Yes) return;
-  string replacement = OptRegex.IsChecked == true ? ReplaceBox.Text : ReplacementText();
-  // As in OnSearchFiles, a bad pattern, the time limit or a failed write ends in the status line;
-  // files written before it are still reloaded.
-  try
-  {
-   var (files, repl) = await Task.Run(() => FindInFiles.Replace(folder, opts, replacement));
-   FindStatus.Text = $"{repl:N0} Ersetzungen in {files:N0} Dateien";
-  }
-  catch (Exception ex) { FindStatus.Text = ex.Message; }
-  CheckDiskChanges();
- }
+    private void BringTabIntoView(EditorDocument doc)
+    {
+        // At Loaded priority the tab container for a newly added document has been generated.
+        // Before that, ContainerFromItem returns null.
+        Dispatcher.BeginInvoke(() =>
+        {
+            if (TabStrip.ItemContainerGenerator.ContainerFromItem(doc) is FrameworkElement fe) fe.BringIntoView();
+        }, DispatcherPriority.Loaded);
+    }
 
- private static DataTemplate ResultTemplate()
- {
-  var t = new DataTemplate(typeof(ResultItem));
-  var tb = new FrameworkElementFactory(typeof(TextBlock));
-  tb.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding("Text"));
-  // Match rows carry no colour and fall back to TextDim, while header rows use Accent.
-  var b = new System.Windows.Data.Binding("Color") { TargetNullValue = Application.Current.FindResource("TextDim") };
-  tb.SetBinding(TextBlock.ForegroundProperty, b);
-  t.VisualTree = tb;
-  return t;
- }
+    private void OnDocPropertyChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
+    {
+        if (sender == _active) UpdateStatus();
+        // The error badge is only updated for tabs whose container is realized.
+        if (e.PropertyName == nameof(EditorDocument.DiagnosticErrors) && sender is EditorDocument doc
+            && TabStrip.ItemContainerGenerator.ContainerFromItem(doc) is ContentPresenter cp
+            && FindChild<Border>(cp, "ErrBadge") is { } badge)
+            badge.Visibility = doc.DiagnosticErrors > 0 ? Visibility.Visible : Visibility.Collapsed;
+    }
 
- private void OnResultPick(object sender, MouseButtonEventArgs e) => OpenResult();
- private void OnResultKey(object sender, KeyEventArgs e)
- {
-  if (e.Key == Key.Enter) { OpenResult(); e.Handled = true; }
- }
- private void OpenResult()
- {
-  if (ResultList.SelectedItem is not ResultItem r || r.Path is null) return;
-  var doc = OpenFile(r.Path, true);
-  if (doc is null || r.Line <= 0) return;
-  // The file may have changed since the search, so the line, the 1-based column and the length are
-  // clamped to what exists now.
-  int line = Math.Min(r.Line, doc.Editor.Document.LineCount);
-  var l = doc.Editor.Document.GetLineByNumber(line);
-  int offset = l.Offset + Math.Min(Math.Max(0, r.Column - 1), l.Length);
-  doc.Editor.Select(offset, Math.Min(r.Length, l.EndOffset - offset));
-  doc.Editor.ScrollToLine(line);
-  doc.Editor.TextArea.Focus();
- }
+    // ---------------------------------------------------------------- lines
 
- /* -- Fehler und Diagnose --------------------------------------------- */
+    private void MoveLines(int direction)
+    {
+        if (_active == null) return;
+        var editor = _active.Editor;
+        var doc = editor.Document;
+        var (first, last) = SelectedLines();
+        // Lines are 1-based. The block cannot move past the first or last line, so those calls do
+        // nothing.
+        if (direction < 0 && first == 1 || direction > 0 && last == doc.LineCount) return;
+        var lineStart = doc.GetLineByNumber(first);
+        var lineEnd = doc.GetLineByNumber(last);
+        var block = doc.GetText(lineStart.Offset, lineEnd.EndOffset - lineStart.Offset);
+        int column = editor.TextArea.Caret.Column, caretLineIndex = editor.TextArea.Caret.Line - first;
+        int lineCount = last - first;
+        bool hadSelection = editor.SelectionLength > 0;
+        // BeginUpdate/EndUpdate make the replace a single document update, so one undo restores
+        // the original order.
+        doc.BeginUpdate();
+        try
+        {
+            if (direction < 0)
+            {
+                var prev = doc.GetLineByNumber(first - 1);
+                var prevText = doc.GetText(prev.Offset, prev.Length);
+                var prevDelim = doc.GetText(prev.EndOffset, prev.DelimiterLength);
+                doc.Replace(prev.Offset, lineEnd.EndOffset - prev.Offset, block + prevDelim + prevText);
+                first--;
+            }
+            else
+            {
+                var next = doc.GetLineByNumber(last + 1);
+                var nextText = doc.GetText(next.Offset, next.Length);
+                var delim = doc.GetText(lineEnd.EndOffset, lineEnd.DelimiterLength);
+                // Moving down reuses the last selected line's delimiter between the next line and
+                // the block. If the next line is the last one and has no delimiter, the block ends
+                // up at the end of the file without one.
+                doc.Replace(lineStart.Offset, next.EndOffset - lineStart.Offset, nextText + delim + block);
+                first++;
+            }
+        }
+        finally { doc.EndUpdate(); }
+        // The caret keeps its line offset within the block and its column, shifted by one line
+        // with the block.
+        editor.TextArea.Caret.Location = new TextLocation(first + caretLineIndex, column);
+        if (hadSelection)
+        {
+            var startLine = doc.GetLineByNumber(first);
+            // The block spans lineCount + 1 lines. Math.Min keeps the last line number within the
+            // document.
+            var endLine = doc.GetLineByNumber(Math.Min(doc.LineCount, first + lineCount));
+            editor.Select(startLine.Offset, endLine.EndOffset - startLine.Offset);
+        }
+    }
 
- private void ShowProblems() { ShowBottom(TabProblems); }
+    private void ToggleComment()
+    {
+        if (_active == null) return;
+        var info = _active.LanguageInfo;
+        // Languages without a line comment fall back to wrapping the selection in a block comment.
+        if (info.LineComment == null) { BlockComment(); return; }
+        var doc = _active.Editor.Document;
+        var (first, last) = SelectedLines();
+        var token = info.LineComment;
+        var lines = Enumerable.Range(first, last - first + 1).Select(doc.GetLineByNumber).ToList();
+        var nonBlank = lines.Where(l => doc.GetText(l).Trim().Length > 0).ToList();
+        // Only uncomment when every non-blank line already starts with the marker. A single
+        // uncommented line makes the whole block get commented instead. The trailing space of the
+        // token is ignored when matching.
+        bool uncomment = nonBlank.Count > 0 && nonBlank.All(l => doc.GetText(l).TrimStart().StartsWith(token.TrimEnd(), StringComparison.Ordinal));
+        // Markers go at the smallest indent among non-blank lines, so they line up in one column.
+        // Tabs and spaces each count as one character.
+        int indent = nonBlank.Count == 0 ? 0 : nonBlank.Min(l => doc.GetText(l).TakeWhile(c => c == '\t' || c == ' ').Count());
+        doc.BeginUpdate();
+        try
+        {
+            // Lines are edited bottom-up, so an insert or remove only shifts text in lines that
+            // were already handled.
+            foreach (var line in lines.AsEnumerable().Reverse())
+            {
+                var text = doc.GetText(line);
+                // Blank lines are never commented or uncommented.
+                if (text.Trim().Length == 0) continue;
+                if (uncomment)
+                {
+                    int pos = text.IndexOf(token.TrimEnd(), StringComparison.Ordinal);
+                    int len = token.TrimEnd().Length;
+                    // Also remove one space after the marker, mirroring the space added on insert.
+                    // Example: "  // x" becomes "  x".
+                    if (pos + len < text.Length && text[pos + len] == ' ') len++;
+                    doc.Remove(line.Offset + pos, len);
+                }
+                else
+                {
+                    string insertion = token.EndsWith(' ') ? token : token + " ";
+                    doc.Insert(line.Offset + indent, insertion);
+                }
+            }
+        }
+        finally { doc.EndUpdate(); }
+    }
+
+    private void BlockComment()
+    {
+        if (_active == null) return;
+        var info = _active.LanguageInfo;
+        if (info.BlockStart == null || info.BlockEnd == null)
+        {
+            Flash(info.Name + " hat keine Blockkommentare", 4);
+            return;
+        }
+        var editor = _active.Editor;
+        var sel = editor.SelectedText;
+        // A selection that is already wrapped gets unwrapped, and the spaces added when wrapping
+        // are trimmed. Anything else, including an empty selection, gets wrapped.
+        if (sel.StartsWith(info.BlockStart) && sel.EndsWith(info.BlockEnd))
+            editor.SelectedText = sel[info.BlockStart.Length..^info.BlockEnd.Length].Trim(' ');
+        else
+            editor.SelectedText = info.BlockStart + " " + sel + " " + info.BlockEnd;
+    }
+
+    private void GoToLine()
+    {
+        if (_active == null) return;
+        var editor = _active.Editor;
+        var input = InputDialog.Show(this, "Gehe zu", $"Zeile (1–{editor.Document.LineCount}) – oder „Zeile:Spalte“",
+            editor.TextArea.Caret.Line.ToString());
+        if (input == null) return;
+        var parts = input.Split(':', ',');
+        if (!int.TryParse(parts[0].Trim(), out int line)) return;
+        int column = parts.Length > 1 && int.TryParse(parts[1].Trim(), out int c) ? c : 1;
+        line = Math.Clamp(line, 1, editor.Document.LineCount);
+        editor.TextArea.Caret.Location = new TextLocation(line, Math.Max(1, column));
+        editor.ScrollToLine(line);
+        editor.TextArea.Focus();
+    }
+
+    private void GoToMatchingBrace()
+    {
+        if (_active == null) return;
+        var doc = _active.Editor.Document;
+        int offset = _active.Editor.CaretOffset;
+        // check the char at and before the caret
+        foreach (int p in new[] { offset, offset - 1 })
+        {
+            if (p < 0 || p >= doc.TextLength) continue;
+            char c = doc.GetCharAt(p);
+            int open = "([{".IndexOf(c);
+            int close = ")]}".IndexOf(c);
+            if (open < 0 && close < 0) continue;
+            bool forward = open >= 0;
+            char target = forward ? ")]}"[open] : "([{"[close];
+            char same = c;
+            // The starting bracket itself raises depth to 1. Only the same bracket kind is
+            // counted, and strings and comments are not skipped. Example: "(a(b))" from offset 0
+            // matches at offset 5, and the caret moves to 6.
+            int depth = 0;
+            for (int i = p; forward ? i < doc.TextLength : i >= 0; i += forward ? 1 : -1)
+            {
+                char ch = doc.GetCharAt(i);
+                if (ch == same) depth++;
+                else if (ch == target)
+                {
+                    depth--;
+                    if (depth == 0)
+                    {
+                        // Forward jumps put the caret after the closing bracket. Backward jumps
+                        // put it before the opening one.
+                        _active.Editor.CaretOffset = forward ? i + 1 : i;
+                        _active.Editor.TextArea.Caret.BringCaretToView();
+                        return;
+                    }
+                }
+            }
+        }
+    }
+
+    private void SetAllFolds(bool folded)
+    {
+        if (_active == null || _active.Folding is not FoldingManager fm) return;
+        foreach (var f in fm.AllFoldings) f.IsFolded = folded;
+    }
+
+    private void ToggleBookmark()
+    {
+        if (_active == null) return;
+        int line = _active.Editor.TextArea.Caret.Line;
+        var bm = _active.Highlights.BookmarkLines;
+        // Remove returning false means no bookmark was there, so one is added. The background
+        // layer is then redrawn to show the change.
+        if (!bm.Remove(line)) bm.Add(line);
+        _active.Editor.TextArea.TextView.InvalidateLayer(KnownLayer.Background);
+    }
+
+    private void JumpBookmark(int direction)
+    {
+        if (_active == null || _active.Highlights.BookmarkLines.Count == 0) return;
+        var lines = _active.Highlights.BookmarkLines.OrderBy(l => l).ToList();
+        int current = _active.Editor.TextArea.Caret.Line;
+        // Jumping wraps around: past the last bookmark it goes to the first, and before the first
+        // it goes to the last.
+        int target = direction > 0 ? lines.FirstOrDefault(l => l > current, lines[0]) : lines.LastOrDefault(l => l < current, lines[^1]);
+        // A bookmark can lie beyond the current line count, so the caret line is clamped.
+        _active.Editor.TextArea.Caret.Location = new TextLocation(Math.Min(target, _active.Editor.Document.LineCount), 1);
+        _active.Editor.ScrollToLine(target);
+    }
+
+    private void ClearBookmarks()
+    {
+        if (_active == null) return;
+        _active.Highlights.BookmarkLines.Clear();
+        _active.Editor.TextArea.TextView.InvalidateLayer(KnownLayer.Background);
+    }
+
+    private void CopyBookmarkedLines()
+    {
+        if (_active == null || _active.Highlights.BookmarkLines.Count == 0) return;
+        var doc = _active.Editor.Document;
+        // Bookmarks past the end of the document are skipped.
+        var lines = _active.Highlights.BookmarkLines.Where(l => l <= doc.LineCount)
+            .OrderBy(l => l).Select(l => doc.GetText(doc.GetLineByNumber(l))).ToList();
+        Clipboard.SetText(string.Join(Environment.NewLine, lines));
+        Flash($"{lines.Count} Zeilen kopiert", 4);
+    }
+
+    private void ShowHashes()
+    {
+        if (_active == null) return;
+        // With a selection only the selected text is hashed; otherwise the whole document.
+        var text = _active.Editor.SelectionLength > 0 ? _active.Editor.SelectedText : _active.Editor.Document.Text;
+        // Algorithm names are left-aligned in an 8-character column.
+        var lines = HashTools.All(text).Select(h => $"{h.Item1,-8} {h.Item2}");
+        new MessageDialogText("Prüfsummen" + (_active.Editor.SelectionLength > 0 ? " (Auswahl)" : ""),
+            string.Join("\n", lines) + "\n\n(UTF-8 des Textes)") { Owner = this }.ShowDialog();
+    }
+
+    private void ToggleShellIntegration()
+    {
+        try
+        {
+            // The shell entry toggles on its current registration state. Failures are shown, not
+            // thrown.
+            if (ShellIntegration.IsRegistered)
+            {
+                ShellIntegration.Unregister();
+                Flash("„Mit Neo++ bearbeiten“ aus dem Explorer-Menü entfernt", 4);
+            }
+            else
+            {
+                ShellIntegration.Register();
+                Flash("„Mit Neo++ bearbeiten“ im Explorer-Rechtsklick eingerichtet (nur für dein Benutzerkonto)", 4);
+            }
+        }
+        catch (Exception ex)
+        {
+            MessageDialog.Show(this, "Explorer-Menü", ex.Message, icon: DialogIcon.Error);
+        }
+    }
+
+    private void ShowShortcuts()
+    {
+        new MessageDialogText("Tastenkürzel",
+            "DATEI      Strg+N neu · Strg+O öffnen · Strg+S speichern · Strg+Umschalt+S alle · Strg+W schließen · Strg+Tab Tab wechseln\n" +
+            "BEARBEITEN Strg+D Zeile duplizieren · Strg+L Zeile löschen · Alt+↑/↓ Zeilen verschieben · Strg+Q Kommentar · Strg+J verbinden\n           Strg+U / Strg+Umschalt+U klein/GROSS · Strg+B passende Klammer · Strg+G gehe zu Zeile\n" +
+            "CURSOR     Strg+Klick weiterer Cursor · Strg+Alt+↑/↓ Cursor darüber/darunter · Strg+Alt+D nächstes Vorkommen\n           Strg+Umschalt+L alle Vorkommen · Umschalt+Alt+I Cursor an Zeilenenden · Alt+Ziehen Spaltenauswahl · Esc zurück zu einem Cursor\n" +
+            "SUCHEN     Strg+F suchen · Strg+H ersetzen · F3/Umschalt+F3 weiter/zurück · Strg+Umschalt+F in Dateien\n" +
+            "LESEZ.     Strg+F2 setzen · F2 / Umschalt+F2 springen\n" +
+            "LSP        Strg+Leertaste Vervollständigung · F12 Definition · Strg+Alt+R umbenennen · Umschalt+Alt+F formatieren\n" +
+            "MAKRO      Strg+Umschalt+R aufnehmen/stoppen · Strg+Umschalt+P abspielen\n" +
+            "ANSICHT    Strg+Plus/Minus/0 Zoom · Alt+0 alles falten · Umschalt+Alt+0 alles aufklappen") { Owner = this }.ShowDialog();
+    }
 }
