@@ -36,7 +36,7 @@ public static class Shell
     public static void OpenFolder(string folder)
     {
         // A missing folder returns without starting Explorer.
-        if (!System.IO.Directory.Exists(folder)) { return; }
+        if (!Directory.Exists(folder)) { return; }
         try
         {
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(

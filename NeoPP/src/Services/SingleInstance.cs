@@ -18,7 +18,7 @@ public static class SingleInstance
     /// <summary>
     /// Kept in a static field so the mutex handle stays open for the whole process lifetime.
     /// </summary>
-    private static System.Threading.Mutex? _mutex;
+    private static Mutex? _mutex;
 
     /// <summary>
     /// Meldet die Dateien an eine Instanz durch, falls bereits eine läuft.
@@ -28,7 +28,7 @@ public static class SingleInstance
     {
         // The mutex is requested already owned. owned == false means another process of this user
         // holds the name.
-        _mutex = new System.Threading.Mutex(true, "Local\\" + PipeName, out bool owned);
+        _mutex = new Mutex(true, "Local\\" + PipeName, out bool owned);
         if (owned) { return true; }
 
         // Eine Instanz läuft schon – Dateien übergeben und aussteigen.
@@ -38,16 +38,16 @@ public static class SingleInstance
                 ".", PipeName, System.IO.Pipes.PipeDirection.Out);
             // Waits at most 3 seconds. A TimeoutException then lets this process start on its own.
             pipe.Connect(3000);
-            using var writer = new System.IO.StreamWriter(pipe, System.Text.Encoding.UTF8);
+            using var writer = new StreamWriter(pipe, System.Text.Encoding.UTF8);
             foreach (var file in files)
             {
                 // Full paths are sent because the receiving process has its own working directory.
                 // One path per line, matching the split in Listen.
-                writer.WriteLine(System.IO.Path.GetFullPath(file));
+                writer.WriteLine(Path.GetFullPath(file));
             }
             return false;
         }
-        catch (Exception error) when (error is System.IO.IOException or TimeoutException)
+        catch (Exception error) when (error is IOException or TimeoutException)
         {
             // Die andere Instanz antwortet nicht mehr (etwa nach einem Absturz) –
             // dann startet diese hier einfach selbst.
@@ -58,7 +58,7 @@ public static class SingleInstance
     /// <summary>Hört in einem Hintergrund-Thread auf Dateien aus Folgestarts.</summary>
     public static void Listen(Action<IReadOnlyList<string>> onFiles)
     {
-        new System.Threading.Thread(() =>
+        new Thread(() =>
         {
             while (true)
             {
@@ -67,7 +67,7 @@ public static class SingleInstance
                     using var pipe = new System.IO.Pipes.NamedPipeServerStream(
                         PipeName, System.IO.Pipes.PipeDirection.In, 1);
                     pipe.WaitForConnection();
-                    using var reader = new System.IO.StreamReader(pipe, System.Text.Encoding.UTF8);
+                    using var reader = new StreamReader(pipe, System.Text.Encoding.UTF8);
                     // ReadToEnd returns only after the client closes its end. TrimEntries strips
                     // the '\r' that WriteLine adds on Windows, and empty lines are dropped.
                     var files = reader.ReadToEnd()
@@ -79,7 +79,7 @@ public static class SingleInstance
                 catch
                 {
                     // Pause so a repeatedly failing pipe does not spin the thread.
-                    System.Threading.Thread.Sleep(500);
+                    Thread.Sleep(500);
                 }
             }
         })
