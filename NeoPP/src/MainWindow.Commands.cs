@@ -385,7 +385,7 @@ public partial class MainWindow : Window, IEditorHost
         // A missing or failed server offers setup. Every other state opens the log.
         if (state is LspState.NotInstalled or LspState.Failed)
         {
-            if (NeoPP.Dialogs.MessageDialog.Show(this, "Language-Server",
+            if (MessageDialog.Show(this, "Language-Server",
                     _lsp.ErrorOf(_active.LanguageInfo) + "\n\nJetzt einrichten?",
                     MessageBoxButton.YesNo, DialogIcon.Info) == MessageBoxResult.Yes)
                 ConfigureServers();
@@ -411,7 +411,7 @@ public partial class MainWindow : Window, IEditorHost
         // represent its text.
         if (!TextFile.CanRepresent(_active.Editor.Document.Text, enc))
         {
-            NeoPP.Dialogs.MessageDialog.Show(this, "Kodierung",
+            MessageDialog.Show(this, "Kodierung",
                 "Der Text enthält Zeichen, die " + TextFile.Label(enc) +
                 " nicht darstellen kann (z. B. Emojis). Bitte UTF-8 verwenden.",
                 MessageBoxButton.OK, DialogIcon.Warning);

@@ -42,15 +42,15 @@ public partial class MainWindow : Window, IEditorHost
   Key.Add,Key.Subtract,Key.Multiply,Key.Divide,Key.Decimal,Key.OemPeriod,Key.OemComma,Key.OemPlus,Key.OemMinus,Key.OemQuestion,Key.OemSemicolon,Key.OemQuotes,Key.OemBackslash,Key.Oem4,Key.Oem6,Key.OemTilde,Key.Oem3
  ];
 
- private System.Windows.Controls.MenuItem? _recentMenu, _pluginMenu;
- private System.Windows.Controls.MenuItem? _languageMenu;
+ private MenuItem? _recentMenu, _pluginMenu;
+ private MenuItem? _languageMenu;
  private Point _tabDragStart;
  private EditorDocument? _tabDragDoc;
  private readonly LspManager _lsp;
  private EditorDocument? _active;
  private bool _checkingDisk, _closingDone, _closingStarted;
 
- private void ShowBottom(System.Windows.Controls.RadioButton tab)
+ private void ShowBottom(RadioButton tab)
  {
   BottomPanel.Visibility = Visibility.Visible;
   BottomSplitter.Visibility = Visibility.Visible;
@@ -236,10 +236,10 @@ public partial class MainWindow : Window, IEditorHost
  private void OnCount(object sender, RoutedEventArgs e)
  {
   if (_active is null || BuildPattern() is not { } rx) return;
-  var (s, end) = Scope(_active);
+  var (start, end) = Scope(_active);
   // Matches before the scope start are found but not counted.
   int n;
-  try { n = rx.Matches(_active.Editor.Document.Text[..end]).Count(m => m.Index >= s); }
+  try { n = rx.Matches(_active.Editor.Document.Text[..end]).Count(m => m.Index >= start); }
   catch (RegexMatchTimeoutException) { FindStatus.Text = "Suche zu aufwendig (Zeitlimit)."; return; }
   FindStatus.Text = $"{n:N0} Treffer";
  }
@@ -250,11 +250,11 @@ public partial class MainWindow : Window, IEditorHost
   var rx = BuildPattern(!quiet);
   ClearMarks();
   if (rx is null) return;
-  var (s, end) = Scope(d);
+  var (start, end) = Scope(d);
   try
   {
    foreach (Match m in rx.Matches(d.Editor.Document.Text[..end]))
-    if (m.Index >= s && m.Length > 0)
+    if (m.Index >= start && m.Length > 0)
     {
      d.Highlights.Marks.Add((m.Index, m.Length));
      // Stops once the list passes 20,000, which bounds memory and redraw cost.
@@ -364,7 +364,7 @@ public partial class MainWindow : Window, IEditorHost
   // Pattern queries are passed raw. Only plain queries in extended mode are unescaped.
   string query = OptRegex.IsChecked == true ? FindBox.Text : (OptExtended.IsChecked == true ? Unescape(FindBox.Text) : FindBox.Text);
   return new FindInFiles.Options(query, OptRegex.IsChecked == true, OptCase.IsChecked == true, OptWord.IsChecked == true,
-   string.IsNullOrWhiteSpace(FilterBox.Text) ? "*.*" : FilterBox.Text, true, 52428800L);
+   string.IsNullOrWhiteSpace(FilterBox.Text) ? "*.*" : FilterBox.Text, true, 50L * 1024 * 1024);
  }
 
  private async void OnSearchFiles(object sender, RoutedEventArgs e)

@@ -157,12 +157,9 @@ public partial class MainWindow
         // The language menu has one entry per Languages.All, in that order. It is kept in a field
         // so it can be reached after the build.
         _languageMenu = Top("SPRACHE");
-        foreach (var li in Languages.All)
-        {
-            // Each menu entry's click handler captures its own language.
-            var item = li;
-            _languageMenu.Items.Add(Cmd(item.Name, () => SetLanguage(item)));
-        }
+        // Each menu entry's click handler captures its own language.
+        foreach (var language in Languages.All)
+            _languageMenu.Items.Add(Cmd(language.Name, () => SetLanguage(language)));
         MainMenu.Items.Add(_languageMenu);
 
         MainMenu.Items.Add(Top("WERKZEUGE",
@@ -221,14 +218,13 @@ public partial class MainWindow
         // Only paths that still exist on disk are listed. The check runs only when this method
         // runs, so a file deleted afterwards keeps its entry until the next rebuild. Missing paths
         // are skipped here but not removed from the settings list.
-        foreach (var f in _settings.RecentFiles.Where(File.Exists))
+        foreach (var path in _settings.RecentFiles.Where(File.Exists))
         {
-            // The click handler captures this path, so each entry opens its own file.
-            var path = f;
             // WPF reads an underscore in a Header as the access-key marker, so each one is doubled
             // to show it literally. For example, "C:\my_notes.txt" becomes "C:\my__notes.txt" and
-            // is displayed unchanged, with no underlined letter.
-            var item = new MenuItem { Header = f.Replace("_", "__") };
+            // is displayed unchanged, with no underlined letter. The click handler captures this
+            // path, so each entry opens its own file.
+            var item = new MenuItem { Header = path.Replace("_", "__") };
             item.Click += (_, _) => OpenFile(path);
             _recentMenu.Items.Add(item);
         }

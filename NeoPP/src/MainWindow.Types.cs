@@ -9,8 +9,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Threading;
-using AvalonEditLanguage = ICSharpCode.AvalonEdit.Highlighting.HighlightingDefinition;
-using HighlightingManager = ICSharpCode.AvalonEdit.Highlighting.HighlightingManager;
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.CodeCompletion;
 using ICSharpCode.AvalonEdit.Document;

@@ -1,9 +1,11 @@
 using System.Diagnostics.CodeAnalysis;
+using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using NeoPP.Controls;
+using NeoPP.Core.Lsp;
 using NeoPP.Core.MultiCursor;
 using NeoPP.Core.Tools;
 using NeoPP.Dialogs;
@@ -35,22 +37,22 @@ public partial class MainWindow : Window, IEditorHost
             // by offset.
             items.Add(new ResultItem(doc.FilePath, 0, 0, 0,
                 $"{doc.Title}  ({doc.DiagnosticErrors} Fehler, {doc.DiagnosticWarnings} Warnungen)", (Brush)FindResource("Accent")));
-            foreach ((int start, int end, Core.Lsp.DiagnosticSeverity severity, string message) in doc.Diagnostics.Items.OrderBy(i => i.Start))
+            foreach ((int start, int end, DiagnosticSeverity severity, string message) in doc.Diagnostics.Items.OrderBy(i => i.Start))
             {
                 // Diagnostic offsets can be larger than the current text after edits, so they are
                 // clamped to the text length before GetLocation converts them to line and column.
                 TextLocation loc = td.GetLocation(Math.Min(start, td.TextLength));
                 string tag = severity switch
                 {
-                    Core.Lsp.DiagnosticSeverity.Error => "Fehler  ",
-                    Core.Lsp.DiagnosticSeverity.Warning => "Warnung ",
+                    DiagnosticSeverity.Error => "Fehler  ",
+                    DiagnosticSeverity.Warning => "Warnung ",
                     _ => "Hinweis "
                 };
                 // Zero-length diagnostics still get a length of 1 so the jump marks a character.
                 items.Add(new ResultItem(doc.FilePath, loc.Line, loc.Column, Math.Max(1, end - start),
                     $"    {tag} {loc.Line,5}:{loc.Column,-4} {message}",
-                    severity == Core.Lsp.DiagnosticSeverity.Error ? errBrush
-                        : severity == Core.Lsp.DiagnosticSeverity.Warning ? warnBrush : infoBrush));
+                    severity == DiagnosticSeverity.Error ? errBrush
+                        : severity == DiagnosticSeverity.Warning ? warnBrush : infoBrush));
             }
         }
         if (items.Count == 0)
@@ -67,15 +69,10 @@ public partial class MainWindow : Window, IEditorHost
         // to its last 150,000, so at 200,050 the first 50,050 are removed.
         if (_log.Length > 200_000)
             _log.Remove(0, _log.Length - 150_000);
+        // Der Text bleibt auch im Hintergrund exakt; gescrollt wird nur, wenn das Log sichtbar ist.
+        LogBox.Text = _log.ToString();
         if (LogBox.Visibility == Visibility.Visible)
-        {
-            LogBox.Text = _log.ToString();
             LogBox.ScrollToEnd();
-        }
-        else
-        {
-            LogBox.Text = _log.ToString();     // bleibt im Hintergrund exakt
-        }
     }
 
     // ===================== Hover-Tooltips + Kontexthilfe =====================
@@ -93,18 +90,18 @@ public partial class MainWindow : Window, IEditorHost
 
             List<string> parts = [];
             // Diagnose unter der Maus
-            foreach ((int s, int e2, Core.Lsp.DiagnosticSeverity sev, string msg) in doc.Diagnostics.Items)
+            foreach ((int start, int end, DiagnosticSeverity severity, string message) in doc.Diagnostics.Items)
             {
                 // A zero-length diagnostic still covers one character here, and the end is
-                // inclusive. For s = 10 and e2 = 10, offsets 10 and 11 match.
-                if (offset >= s && offset <= Math.Max(e2, s + 1))
-                    parts.Add((sev == Core.Lsp.DiagnosticSeverity.Error ? "Fehler: " : sev == Core.Lsp.DiagnosticSeverity.Warning ? "Warnung: " : "Hinweis: ") + msg);
+                // inclusive. For start = 10 and end = 10, offsets 10 and 11 match.
+                if (offset >= start && offset <= Math.Max(end, start + 1))
+                    parts.Add((severity == DiagnosticSeverity.Error ? "Fehler: " : severity == DiagnosticSeverity.Warning ? "Warnung: " : "Hinweis: ") + message);
             }
             if (_lsp.HasServer(doc))
             {
                 string? md = await _lsp.HoverAsync(doc, offset);
                 if (!string.IsNullOrEmpty(md))
-                    parts.Add(CleanMarkdown(md!));
+                    parts.Add(CleanMarkdown(md));
             }
             if (parts.Count == 0) return;
             HoverText.Text = string.Join("\n\n", parts);
@@ -120,7 +117,7 @@ public partial class MainWindow : Window, IEditorHost
     {
         // Removes code fence markers, including an optional language tag and the line break after
         // them. The fenced content is kept.
-        string t = System.Text.RegularExpressions.Regex.Replace(md, @"```[a-zA-Z0-9_+-]*\r?\n?", "");
+        string t = Regex.Replace(md, @"```[a-zA-Z0-9_+-]*\r?\n?", "");
         return t.Replace("`", "").Replace("**", "").Replace("\\_", "_").Trim();
     }
 
@@ -187,7 +184,7 @@ public partial class MainWindow : Window, IEditorHost
             string content = d.Editor.Document.TextLength > 2_000_000 ? d.Editor.Document.GetText(0, 2_000_000) : d.Editor.Document.Text;
             // A word starts with a letter or underscore and has at least three characters in
             // total.
-            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(content, @"\b[\p{L}_][\p{L}\p{N}_]{2,}\b"))
+            foreach (Match m in Regex.Matches(content, @"\b[\p{L}_][\p{L}\p{N}_]{2,}\b"))
             {
                 // The set ignores case, but the comparison with the prefix is ordinal, so only the
                 // exact typed spelling is left out.
@@ -238,15 +235,15 @@ public partial class MainWindow : Window, IEditorHost
         }
         try
         {
-            IReadOnlyList<Core.Lsp.LspLocation> defs = await _lsp.DefinitionAsync(_active);
+            IReadOnlyList<LspLocation> defs = await _lsp.DefinitionAsync(_active);
             if (defs.Count == 0)
             {
                 Flash("Keine Definition gefunden", 4);
                 return;
             }
             // Only the first returned location is used.
-            Core.Lsp.LspLocation target = defs[0];
-            EditorDocument? doc = OpenFile(Core.Lsp.LspClient.UriToPath(target.Uri), true);
+            LspLocation target = defs[0];
+            EditorDocument? doc = OpenFile(LspClient.UriToPath(target.Uri), true);
             if (doc is null)
                 return;
             int offset = LspManager.ToOffset(doc.Editor.Document, target.Range.Start);
@@ -276,9 +273,9 @@ public partial class MainWindow : Window, IEditorHost
             return;
         try
         {
-            IReadOnlyDictionary<string, IReadOnlyList<Core.Lsp.LspTextEdit>> changes = await _lsp.RenameAsync(_active, name.Trim());
+            IReadOnlyDictionary<string, IReadOnlyList<LspTextEdit>> changes = await _lsp.RenameAsync(_active, name.Trim());
             int files = 0;
-            foreach ((string path, IReadOnlyList<Core.Lsp.LspTextEdit> edits) in changes)
+            foreach ((string path, IReadOnlyList<LspTextEdit> edits) in changes)
             {
                 // Open documents are matched by path ignoring case. Otherwise the file is opened,
                 // and edits only change the buffer without saving.
@@ -401,11 +398,11 @@ public partial class MainWindow : Window, IEditorHost
         _functions = all;
         ApplyFunctionFilter();
 
-        void Walk(IReadOnlyList<Core.Lsp.DocumentSymbolEntry> symbols, int depth)
+        void Walk(IReadOnlyList<DocumentSymbolEntry> symbols, int depth)
         {
-            foreach (Core.Lsp.DocumentSymbolEntry sym in symbols)
+            foreach (DocumentSymbolEntry sym in symbols)
             {
-                all.Add(new FunctionItem(sym.Name, Core.Lsp.LspClient.KindName(sym.Kind),
+                all.Add(new FunctionItem(sym.Name, LspClient.KindName(sym.Kind),
                     LspManager.ToOffset(doc.Editor.Document, sym.Range.Start), depth));
                 Walk(sym.Children, depth + 1);
                 // Once the list holds more than 3000 items, each level returns after its current
@@ -447,7 +444,7 @@ public partial class MainWindow : Window, IEditorHost
         {
             // With Multiline, ^ and $ match at every line. Matches are produced lazily, so on a
             // timeout the items collected so far are still returned.
-            foreach (System.Text.RegularExpressions.Match m in System.Text.RegularExpressions.Regex.Matches(text, pattern, System.Text.RegularExpressions.RegexOptions.Multiline, TimeSpan.FromSeconds(1)))
+            foreach (Match m in Regex.Matches(text, pattern, RegexOptions.Multiline, TimeSpan.FromSeconds(1)))
             {
                 string name = m.Groups["name"].Value.Trim();
                 // Some patterns can capture control keywords or "new" as a name, and those matches
@@ -462,13 +459,13 @@ public partial class MainWindow : Window, IEditorHost
                     break;
             }
         }
-        catch (System.Text.RegularExpressions.RegexMatchTimeoutException)
+        catch (RegexMatchTimeoutException)
         {
         }
         return list;
     }
 
-    private void OnFunctionFilter(object sender, System.Windows.Controls.TextChangedEventArgs e) => ApplyFunctionFilter();
+    private void OnFunctionFilter(object sender, TextChangedEventArgs e) => ApplyFunctionFilter();
 
     private void ApplyFunctionFilter()
     {

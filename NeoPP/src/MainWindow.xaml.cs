@@ -238,9 +238,9 @@ public partial class MainWindow : Window, IEditorHost
         // Lines are 1-based. The block cannot move past the first or last line, so those calls do
         // nothing.
         if (direction < 0 && first == 1 || direction > 0 && last == doc.LineCount) return;
-        var lineStart = doc.GetLineByNumber(first);
-        var lineEnd = doc.GetLineByNumber(last);
-        var block = doc.GetText(lineStart.Offset, lineEnd.EndOffset - lineStart.Offset);
+        var firstLine = doc.GetLineByNumber(first);
+        var lastLine = doc.GetLineByNumber(last);
+        var block = doc.GetText(firstLine.Offset, lastLine.EndOffset - firstLine.Offset);
         int column = editor.TextArea.Caret.Column, caretLineIndex = editor.TextArea.Caret.Line - first;
         int lineCount = last - first;
         bool hadSelection = editor.SelectionLength > 0;
@@ -254,18 +254,18 @@ public partial class MainWindow : Window, IEditorHost
                 var prev = doc.GetLineByNumber(first - 1);
                 var prevText = doc.GetText(prev.Offset, prev.Length);
                 var prevDelim = doc.GetText(prev.EndOffset, prev.DelimiterLength);
-                doc.Replace(prev.Offset, lineEnd.EndOffset - prev.Offset, block + prevDelim + prevText);
+                doc.Replace(prev.Offset, lastLine.EndOffset - prev.Offset, block + prevDelim + prevText);
                 first--;
             }
             else
             {
                 var next = doc.GetLineByNumber(last + 1);
                 var nextText = doc.GetText(next.Offset, next.Length);
-                var delim = doc.GetText(lineEnd.EndOffset, lineEnd.DelimiterLength);
+                var delim = doc.GetText(lastLine.EndOffset, lastLine.DelimiterLength);
                 // Moving down reuses the last selected line's delimiter between the next line and
                 // the block. If the next line is the last one and has no delimiter, the block ends
                 // up at the end of the file without one.
-                doc.Replace(lineStart.Offset, next.EndOffset - lineStart.Offset, nextText + delim + block);
+                doc.Replace(firstLine.Offset, next.EndOffset - firstLine.Offset, nextText + delim + block);
                 first++;
             }
         }
@@ -380,7 +380,6 @@ public partial class MainWindow : Window, IEditorHost
             if (open < 0 && close < 0) continue;
             bool forward = open >= 0;
             char target = forward ? ")]}"[open] : "([{"[close];
-            char same = c;
             // The starting bracket itself raises depth to 1. Only the same bracket kind is
             // counted, and strings and comments are not skipped. Example: "(a(b))" from offset 0
             // matches at offset 5, and the caret moves to 6.
@@ -388,7 +387,7 @@ public partial class MainWindow : Window, IEditorHost
             for (int i = p; forward ? i < doc.TextLength : i >= 0; i += forward ? 1 : -1)
             {
                 char ch = doc.GetCharAt(i);
-                if (ch == same) depth++;
+                if (ch == c) depth++;
                 else if (ch == target)
                 {
                     depth--;
@@ -459,7 +458,7 @@ public partial class MainWindow : Window, IEditorHost
         // With a selection only the selected text is hashed; otherwise the whole document.
         var text = _active.Editor.SelectionLength > 0 ? _active.Editor.SelectedText : _active.Editor.Document.Text;
         // Algorithm names are left-aligned in an 8-character column.
-        var lines = HashTools.All(text).Select(h => $"{h.Item1,-8} {h.Item2}");
+        var lines = HashTools.All(text).Select(h => $"{h.Name,-8} {h.Hex}");
         new MessageDialogText("Prüfsummen" + (_active.Editor.SelectionLength > 0 ? " (Auswahl)" : ""),
             string.Join("\n", lines) + "\n\n(UTF-8 des Textes)") { Owner = this }.ShowDialog();
     }
