@@ -13,9 +13,9 @@ using System.Windows.Media;
 /// with vector glyphs (no image assets required).
 /// </summary>
 public sealed class LspCompletionData(CompletionEntry entry) : ICompletionData {
-    private readonly CompletionEntry _e = entry;
+    private readonly CompletionEntry _entry = entry;
     public ImageSource? Image => null;
-    public string Text => _e.Label;
+    public string Text => _entry.Label;
     /// <summary>
     /// A new panel is built on every get, so each call returns a separate visual tree.
     /// </summary>
@@ -23,15 +23,15 @@ public sealed class LspCompletionData(CompletionEntry entry) : ICompletionData {
         get {
             var p = new StackPanel { Orientation = Orientation.Horizontal };
             p.Children.Add(new TextBlock {
-                Text     = KindGlyph(_e.Kind),
+                Text     = KindGlyph(_entry.Kind),
                 Width    = 22,
-                Foreground = KindBrush(_e.Kind),
+                Foreground = KindBrush(_entry.Kind),
                 FontFamily = new FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"),
                 VerticalAlignment = VerticalAlignment.Center,
             });
-            p.Children.Add(new TextBlock { Text = _e.Label });
+            p.Children.Add(new TextBlock { Text = _entry.Label });
             p.Children.Add(new TextBlock {
-                Text   = _e.Detail is null ? "" : "  " + _e.Detail,
+                Text   = _entry.Detail is null ? "" : "  " + _entry.Detail,
                 Opacity = .55, MaxWidth = 380, TextTrimming = TextTrimming.CharacterEllipsis,
             });
             return p;
@@ -40,11 +40,11 @@ public sealed class LspCompletionData(CompletionEntry entry) : ICompletionData {
     /// <summary>
     /// Documentation wins over Detail. The result is null when both are absent.
     /// </summary>
-    public object? Description => _e.Documentation ?? _e.Detail;
+    public object? Description => _entry.Documentation ?? _entry.Detail;
     public double Priority => 0;
 
     public void Complete(TextArea textArea, ISegment completionSegment, EventArgs insertionRequestEventArgs) {
-        if (_e.Edit is { } edit) {
+        if (_entry.Edit is { } edit) {
             var doc = textArea.Document;
             int start = LspManager.ToOffset(doc, edit.Range.Start);
             // Extends the server's range to at least the popup segment's end, so text typed after
@@ -55,7 +55,7 @@ public sealed class LspCompletionData(CompletionEntry entry) : ICompletionData {
         } else {
             // Without a text edit, only the segment AvalonEdit tracked while filtering is replaced
             // with InsertText.
-            textArea.Document.Replace(completionSegment, _e.InsertText);
+            textArea.Document.Replace(completionSegment, _entry.InsertText);
         }
     }
 

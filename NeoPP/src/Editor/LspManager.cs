@@ -202,9 +202,9 @@ public sealed class LspManager
             // The handlers change documents, the text view and the state, so they are queued onto
             // the UI dispatcher.
             client.DiagnosticsPublished += (path, items) =>
-                System.Windows.Application.Current.Dispatcher.BeginInvoke(() => OnDiagnostics(server, path, items));
+                Application.Current.Dispatcher.BeginInvoke(() => OnDiagnostics(server, path, items));
             client.LogMessage += m => Log?.Invoke(m);
-            client.Exited += () => System.Windows.Application.Current.Dispatcher.BeginInvoke(() =>
+            client.Exited += () => Application.Current.Dispatcher.BeginInvoke(() =>
             {
                 // Only a Ready server becomes Failed here. During startup, the state is set by
                 // StartAsync.
@@ -425,8 +425,8 @@ public sealed class LspManager
         w.CompletionList.ListBox.BorderThickness = new Thickness(0);
         if (Application.Current.TryFindResource("UiFont") is System.Windows.Media.FontFamily ff)
             w.FontFamily = ff;
-        w.WindowStyle = System.Windows.WindowStyle.None;
-        w.ResizeMode = System.Windows.ResizeMode.NoResize;
+        w.WindowStyle = WindowStyle.None;
+        w.ResizeMode = ResizeMode.NoResize;
         w.AllowsTransparency = false;
     }
 
@@ -471,9 +471,9 @@ public sealed class LspManager
             // offsets still to be used valid. At equal starts, the longer range goes first, so an
             // insert at the same start lands before the replaced text. Max keeps a reversed range
             // from giving a negative length.
-            foreach (var e in edits.Select(e => (e, s: ToOffset(text, e.Range.Start), en: ToOffset(text, e.Range.End)))
-                                   .OrderByDescending(x => x.s).ThenByDescending(x => x.en))
-                text.Replace(e.s, Math.Max(0, e.en - e.s), e.e.NewText);
+            foreach (var (edit, start, end) in edits.Select(e => (Edit: e, Start: ToOffset(text, e.Range.Start), End: ToOffset(text, e.Range.End)))
+                                   .OrderByDescending(x => x.Start).ThenByDescending(x => x.End))
+                text.Replace(start, Math.Max(0, end - start), edit.NewText);
         }
         finally { text.EndUpdate(); }
         return true;
@@ -488,9 +488,9 @@ public sealed class LspManager
         try
         {
             // Same ordering as FormatAsync, for the same reason.
-            foreach (var e in edits.Select(e => (e, s: ToOffset(text, e.Range.Start), en: ToOffset(text, e.Range.End)))
-                                   .OrderByDescending(x => x.s).ThenByDescending(x => x.en))
-                text.Replace(e.s, Math.Max(0, e.en - e.s), e.e.NewText);
+            foreach (var (edit, start, end) in edits.Select(e => (Edit: e, Start: ToOffset(text, e.Range.Start), End: ToOffset(text, e.Range.End)))
+                                   .OrderByDescending(x => x.Start).ThenByDescending(x => x.End))
+                text.Replace(start, Math.Max(0, end - start), edit.NewText);
         }
         finally { text.EndUpdate(); }
     }

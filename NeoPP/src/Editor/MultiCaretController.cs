@@ -49,22 +49,9 @@ namespace NeoPP.Editor
                     ? area.Selection.SurroundingSegment.EndOffset
                     : area.Selection.SurroundingSegment.Offset, area.Caret.Offset);
 
-            var span = Secondary;
-            var count = 1 + span.Count;
-            var list = new List<Selection>(count);
             // The secondaries are copied first and the primary goes last, so before normalizing
             // the primary is always at index Count - 1.
-            System.Runtime.InteropServices.CollectionsMarshal.SetCount(list, count);
-            var destination = System.Runtime.InteropServices.CollectionsMarshal.AsSpan(list);
-
-            var offset = 0;
-            var source = System.Runtime.InteropServices.CollectionsMarshal.AsSpan(span);
-            source.CopyTo(destination.Slice(offset, source.Length));
-            offset += source.Length;
-            destination[offset] = primary;
-            offset++;
-
-            return list;
+            return [.. Secondary, primary];
         }
 
         private void Set(List<Selection> all, int primaryIndex = -1)

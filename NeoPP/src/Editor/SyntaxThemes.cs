@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml;
 using ICSharpCode.AvalonEdit.Highlighting;
 using ICSharpCode.AvalonEdit.Highlighting.Xshd;
-using System.Runtime.CompilerServices;
 
 namespace NeoPP.Editor
 {
@@ -76,9 +75,9 @@ namespace NeoPP.Editor
                     // "type" and gets the Type colour, not Keyword; "DocComment" gets Comment.
                     var mapped = Pick(color.Name, palette);
                     if (mapped is { } tint)
-                        color.Foreground = new ICSharpCode.AvalonEdit.Highlighting.SimpleHighlightingBrush(tint);
+                        color.Foreground = new SimpleHighlightingBrush(tint);
                     else if (color.Foreground?.GetColor(null) is { } c && Luminance(c) < 0.45)
-                        color.Foreground = new ICSharpCode.AvalonEdit.Highlighting.SimpleHighlightingBrush(Lighten(c));
+                        color.Foreground = new SimpleHighlightingBrush(Lighten(c));
                     // Every named colour loses its background, whether or not it was remapped.
                     color.Background = null;
                 }
