@@ -91,7 +91,7 @@ public sealed class LspClient : IAsyncDisposable
             ["rootUri"] = rootUri,
             ["workspaceFolders"] = rootUri is null ? null : new JsonArray(new JsonNode?[]
             {
-                new JsonObject { ["uri"] = rootUri, ["name"] = System.IO.Path.GetFileName(rootPath!.TrimEnd('\\', '/')) },
+                new JsonObject { ["uri"] = rootUri, ["name"] = Path.GetFileName(rootPath!.TrimEnd('\\', '/')) },
             }),
             ["capabilities"] = JsonNode.Parse("""
             {
@@ -380,7 +380,7 @@ public sealed class LspClient : IAsyncDisposable
     /// <summary>
     /// Relative paths are resolved against the current directory before conversion.
     /// </summary>
-    public static string PathToUri(string path) => new Uri(System.IO.Path.GetFullPath(path)).AbsoluteUri;
+    public static string PathToUri(string path) => new Uri(Path.GetFullPath(path)).AbsoluteUri;
 
     public static string UriToPath(string uri)
     {

@@ -29,7 +29,7 @@ public sealed record LspDiagnostic(
 /// </summary>
 public sealed record CompletionEntry(
     string Label,
-    int Kind,           // LspCompletionItemKind value
+    int Kind,           // CompletionItemKind value
     string? Detail = null,
     string? InsertText = null,
     string? Documentation = null,

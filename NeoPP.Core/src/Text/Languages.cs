@@ -61,7 +61,7 @@ public static class Languages
     /// <summary>Sprache fuer einen Dateipfad; unbekannt → Normaler Text.</summary>
     public static LanguageInfo ForFile(string path)
     {
-        var name = System.IO.Path.GetFileName(path).ToLowerInvariant();
+        var name = Path.GetFileName(path).ToLowerInvariant();
         // These names have no extension, so they are mapped explicitly before the extension lookup
         // runs.
         if (name is "dockerfile" or "makefile") return PlainText;
@@ -71,7 +71,7 @@ public static class Languages
         if (name.StartsWith(".git") || name == ".editorconfig") return ByName("INI / TOML");
         // Only the last extension counts, lowercased without the dot: "Main.CS" gives "cs" and so
         // C#, and "a.tar.gz" gives "gz".
-        var ext = System.IO.Path.GetExtension(path).TrimStart('.').ToLowerInvariant();
+        var ext = Path.GetExtension(path).TrimStart('.').ToLowerInvariant();
         return All.FirstOrDefault(l => Array.Exists(l.Extensions, e => e == ext)) ?? PlainText;
     }
 

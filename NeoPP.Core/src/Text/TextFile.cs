@@ -88,9 +88,9 @@ public static class TextFile
         var bytes = Encode(text, encoding);
         // The temp file sits in the target's folder so Move is a rename on the same volume:
         // "notes.txt" gives ".notes.txt.neopp-tmp".
-        var tmp = System.IO.Path.Combine(
-            System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(path))!,
-            "." + System.IO.Path.GetFileName(path) + ".neopp-tmp");
+        var tmp = Path.Combine(
+            Path.GetDirectoryName(Path.GetFullPath(path))!,
+            "." + Path.GetFileName(path) + ".neopp-tmp");
         File.WriteAllBytes(tmp, bytes);
         try
         {
@@ -127,7 +127,7 @@ public static class TextFile
         // The exception fallback makes a lossy character throw instead of becoming '?'.
         var enc = Encoding.GetEncoding(1252, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
         try { enc.GetBytes(text); return true; }            // CA1031: spezifischer Catch-Typ,
-        catch (EncoderFallbackException) { return false; }  // nicht the generische Exception abfangen
+        catch (EncoderFallbackException) { return false; }  // nicht die generische Exception abfangen
     }
 
     // ----------------------------------------------------------- interna

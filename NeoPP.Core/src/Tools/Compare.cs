@@ -40,7 +40,7 @@ public static class Compare
         string[] ae = a.Select(s => Reduce(s)).ToArray();
         string[] be = b.Select(s => Reduce(s)).ToArray();
 
-        List<char> trace = Myers(ae, be);
+        List<char> ops = Myers(ae, be);
 
         // Löschungen und Hinzufügungen auf gleichem Platz zu Änderungen paaren.
         var result = new List<DiffLine>();
@@ -68,7 +68,7 @@ public static class Compare
             removed.Clear();
             added.Clear();
         }
-        foreach (char op in trace)
+        foreach (char op in ops)
         {
             if (op == '-')
             {

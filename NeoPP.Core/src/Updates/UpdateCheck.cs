@@ -68,16 +68,16 @@ public static class UpdateCheck
             return null;
         }
 
-        var (numberOffer, stampOffer) = SplitInformational(localInformationalVersion);
-        int diff = CompareVersions(version, numberOffer);
+        var (localNumber, localStamp) = SplitInformational(localInformationalVersion);
+        int diff = CompareVersions(version, localNumber);
         // Same number but different stamps also counts as newer. A prefix match either way counts
         // as the same stamp. Example: local "1.2.0+a4aacb59" against offered commit
         // "a4aacb59.0624f15f5cd3" is not newer. If either stamp is empty, equal numbers are never
         // newer.
         bool newer = diff > 0
-            || (diff == 0 && stampOffer.Length > 0 && commit.Length > 0
-                && !commit.StartsWith(stampOffer, StringComparison.OrdinalIgnoreCase)
-                && !stampOffer.StartsWith(commit, StringComparison.OrdinalIgnoreCase));
+            || (diff == 0 && localStamp.Length > 0 && commit.Length > 0
+                && !commit.StartsWith(localStamp, StringComparison.OrdinalIgnoreCase)
+                && !localStamp.StartsWith(commit, StringComparison.OrdinalIgnoreCase));
         if (!newer)
         {
             return null;
@@ -85,7 +85,7 @@ public static class UpdateCheck
 
         // A missing or non-integer size becomes 0.
         long size = exe.TryGetProperty("size", out JsonElement sizeProp)
-            && sizeProp.TryGetInt64(out long size0) ? size0 : 0;
+            && sizeProp.TryGetInt64(out long parsedSize) ? parsedSize : 0;
         // A missing or unparsable built_at becomes null.
         DateTimeOffset? builtAt = DateTimeOffset.TryParse(
             Str(entry, "built_at"), out DateTimeOffset b) ? b : null;
@@ -104,7 +104,7 @@ public static class UpdateCheck
             // source "a4aacb59". The label becomes "1.2.0 (a4aacb5, neue Icons)", where
             // commit[..7] is the first 7 characters.
             label = offerSource is { Length: >= 7 }
-                && string.Equals(offerSource, SourceCommit(stampOffer),
+                && string.Equals(offerSource, SourceCommit(localStamp),
                     StringComparison.OrdinalIgnoreCase)
                     ? $"{version} ({commit[..7]}, neue Icons)"
                     : $"{version} ({commit[..7]})";
