@@ -53,11 +53,11 @@ namespace NeoPP.Services
             }
             // This second, separate load is only read from, so the original colours stay available
             // while brushes in resource are changed in place.
-            var pale = new ResourceDictionary { Source = source };
+            var original = new ResourceDictionary { Source = source };
             var oldColors = new Dictionary<string, uint>();
-            foreach (var key in pale.Keys.OfType<string>())
+            foreach (var key in original.Keys.OfType<string>())
             {
-                if (!key.EndsWith("Color", StringComparison.Ordinal) || pale[key] is not Color color)
+                if (!key.EndsWith("Color", StringComparison.Ordinal) || original[key] is not Color color)
                 {
                     continue;
                 }
@@ -68,9 +68,9 @@ namespace NeoPP.Services
             // Compares by reference, so a brush shared under several keys is mapped only once and
             // is never mapped a second time from an already mapped colour.
             var done = new HashSet<object>(ReferenceEqualityComparer.Instance);
-            foreach (var key in pale.Keys.Cast<object>().ToList())
+            foreach (var key in original.Keys.Cast<object>().ToList())
             {
-                var value = pale[key];
+                var value = original[key];
                 // Plain Color entries are only collected here and are replaced after the loop.
                 if (value is Color) { colorKeys.Add(key); continue; }
                 if (value is not (Brush or DropShadowEffect)) continue;
