@@ -1,18 +1,22 @@
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
 
 using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Folding;
 
 using NeoPP.Core.Text;
+using NeoPP.Plugins;
 
 namespace NeoPP.Editor;
 
 /// <summary>
 /// Ein offenes Dokument – der Vertrag mit Plugins steht in
-/// <see cref="NeoPP.Plugins.IEditorDocument"/>.
+/// <see cref="IEditorDocument"/>.
 /// </summary>
-public sealed class EditorDocument : INotifyPropertyChanged, NeoPP.Plugins.IEditorDocument
+public sealed class EditorDocument : INotifyPropertyChanged, IEditorDocument
 {
     /// <summary>
     /// Shared by all documents and never decremented, so an untitled number is never reused.
@@ -169,12 +173,12 @@ public sealed class EditorDocument : INotifyPropertyChanged, NeoPP.Plugins.IEdit
         var editor = new TextEditor
         {
             ShowLineNumbers = true,
-            FontFamily = new System.Windows.Media.FontFamily("Cascadia Code, Cascadia Mono, Consolas, Courier New"),
+            FontFamily = new FontFamily("Cascadia Code, Cascadia Mono, Consolas, Courier New"),
             FontSize = 13.5,
             WordWrap = false,
-            HorizontalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto,
-            VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto,
-            Padding = new System.Windows.Thickness(6, 2, 0, 0),
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Auto,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            Padding = new Thickness(6, 2, 0, 0),
         };
         editor.Options.EnableRectangularSelection = true;
         editor.Options.EnableTextDragDrop = true;
@@ -195,28 +199,27 @@ public sealed class EditorDocument : INotifyPropertyChanged, NeoPP.Plugins.IEdit
     public void ApplyTheme()
     {
         // Falls back when the key is missing or the resource is not a Brush.
-        System.Windows.Media.Brush Res(string key, System.Windows.Media.Brush fallback)
-            => System.Windows.Application.Current.TryFindResource(key) as System.Windows.Media.Brush ?? fallback;
+        Brush Res(string key, Brush fallback)
+            => Application.Current.TryFindResource(key) as Brush ?? fallback;
 
         TextEditor editor = Editor;
-        editor.Background = Res("Bg0", System.Windows.Media.Brushes.Black);
-        editor.Foreground = Res("Text", System.Windows.Media.Brushes.White);
-        editor.LineNumbersForeground = Res("TextMute", System.Windows.Media.Brushes.Gray);
+        editor.Background = Res("Bg0", Brushes.Black);
+        editor.Foreground = Res("Text", Brushes.White);
+        editor.LineNumbersForeground = Res("TextMute", Brushes.Gray);
 
         // AccentColor must be a Color resource, not a brush; otherwise cyan is used.
-        System.Windows.Media.Color accent = System.Windows.Application.Current.TryFindResource("AccentColor")
-                                            as System.Windows.Media.Color? ?? System.Windows.Media.Colors.Cyan;
-        editor.TextArea.SelectionBrush = new System.Windows.Media.SolidColorBrush(
-            System.Windows.Media.Color.FromArgb(80, accent.R, accent.G, accent.B));
-        editor.TextArea.SelectionBorder = new System.Windows.Media.Pen(
-            new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(140, accent.R, accent.G, accent.B)), 1);
+        Color accent = Application.Current.TryFindResource("AccentColor") as Color? ?? Colors.Cyan;
+        editor.TextArea.SelectionBrush = new SolidColorBrush(
+            Color.FromArgb(80, accent.R, accent.G, accent.B));
+        editor.TextArea.SelectionBorder = new Pen(
+            new SolidColorBrush(Color.FromArgb(140, accent.R, accent.G, accent.B)), 1);
         editor.TextArea.SelectionForeground = null; // Text bleibt lesbar
-        editor.TextArea.Caret.CaretBrush = new System.Windows.Media.SolidColorBrush(accent);
-        editor.TextArea.TextView.CurrentLineBackground = new System.Windows.Media.SolidColorBrush(
-            System.Windows.Media.Color.FromArgb(18, accent.R, accent.G, accent.B));
-        editor.TextArea.TextView.CurrentLineBorder = new System.Windows.Media.Pen(
-            new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(40, accent.R, accent.G, accent.B)), 1);
-        editor.TextArea.TextView.LinkTextForegroundBrush = new System.Windows.Media.SolidColorBrush(accent);
+        editor.TextArea.Caret.CaretBrush = new SolidColorBrush(accent);
+        editor.TextArea.TextView.CurrentLineBackground = new SolidColorBrush(
+            Color.FromArgb(18, accent.R, accent.G, accent.B));
+        editor.TextArea.TextView.CurrentLineBorder = new Pen(
+            new SolidColorBrush(Color.FromArgb(40, accent.R, accent.G, accent.B)), 1);
+        editor.TextArea.TextView.LinkTextForegroundBrush = new SolidColorBrush(accent);
 
         editor.SyntaxHighlighting = SyntaxThemes.Get(_language.Highlighting);
     }
@@ -249,8 +252,7 @@ public sealed class EditorDocument : INotifyPropertyChanged, NeoPP.Plugins.IEdit
         // Baseline for ChangedOnDisk.
         _lastWriteUtc = File.GetLastWriteTimeUtc(full);
 
-        bool readOnly = (File.GetAttributes(full) & FileAttributes.ReadOnly) != 0;
-        Editor.IsReadOnly = readOnly;
+        Editor.IsReadOnly = (File.GetAttributes(full) & FileAttributes.ReadOnly) != 0;
         // Set after the text, because the setter computes foldings on the current document.
         LanguageInfo = Languages.ForFile(full);
         Editor.ScrollToHome();
@@ -386,7 +388,7 @@ public sealed class EditorDocument : INotifyPropertyChanged, NeoPP.Plugins.IEdit
 
     #region Plugin-Vertrag
 
-    string NeoPP.Plugins.IEditorDocument.Title => Title;
+    string IEditorDocument.Title => Title;
 
     public string Language
     {
@@ -453,7 +455,7 @@ public sealed class EditorDocument : INotifyPropertyChanged, NeoPP.Plugins.IEdit
     /// <summary>
     /// Writes nothing itself; without a SaveRequested handler, a plugin's Save does nothing.
     /// </summary>
-    void NeoPP.Plugins.IEditorDocument.Save() => SaveRequested?.Invoke(this);
+    void IEditorDocument.Save() => SaveRequested?.Invoke(this);
     #endregion
 
     private void Changed([CallerMemberName] string? name = null)

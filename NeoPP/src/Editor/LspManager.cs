@@ -5,6 +5,8 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Threading;
 using ICSharpCode.AvalonEdit.CodeCompletion;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Rendering;
@@ -104,7 +106,7 @@ public sealed class LspManager
     /// Keys are language names and are compared case-sensitively.
     /// </summary>
     private readonly Dictionary<string, Server> _servers = new(StringComparer.Ordinal);
-    private readonly Dictionary<EditorDocument, System.Windows.Threading.DispatcherTimer> _changeTimers = new();
+    private readonly Dictionary<EditorDocument, DispatcherTimer> _changeTimers = new();
 
     /// <summary>Datei → offenes Dokument, von außen gesetzt. Wird für Diagnosen zu Dateien
     /// genutzt, die beim Server nicht angemeldet sind.</summary>
@@ -124,14 +126,14 @@ public sealed class LspManager
     /// <summary>Zustand eines Dokuments für die Statusleiste (Sprache + Server).</summary>
     public LspState StateOf(EditorDocument doc, out string text)
     {
-        var spec = doc.LanguageInfo;
+        var lang = doc.LanguageInfo;
         // There is no server entry until the first Attach of the language, so the status text
         // stays empty until then.
-        if (CommandFor(spec).Command is null || !_settings.LspEnabled
-            || !_servers.TryGetValue(spec.Name, out var s)) { text = ""; return LspState.None; }
+        if (CommandFor(lang).Command is null || !_settings.LspEnabled
+            || !_servers.TryGetValue(lang.Name, out var s)) { text = ""; return LspState.None; }
         text = s.State switch
         {
-            LspState.Ready => "LSP: " + (string.IsNullOrEmpty(s.Client?.ServerName) ? CommandFor(spec).Command : s.Client.ServerName),
+            LspState.Ready => "LSP: " + (string.IsNullOrEmpty(s.Client?.ServerName) ? CommandFor(lang).Command : s.Client.ServerName),
             LspState.Starting => "LSP: startet …",
             LspState.Failed => "LSP: Fehler",
             LspState.NotInstalled => "LSP: nicht installiert",
@@ -265,7 +267,7 @@ public sealed class LspManager
         {
             // There is one timer per document. Each change restarts it, so the full text is sent
             // only after 350 ms without typing.
-            timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
+            timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
             timer.Tick += async (_, _) =>
             {
                 // Stopped first, so each pause sends exactly one didChange.
@@ -417,13 +419,13 @@ public sealed class LspManager
 
     private static void StyleCompletion(CompletionWindow w)
     {
-        w.Background = Application.Current.TryFindResource("Bg1") as System.Windows.Media.Brush;
-        w.Foreground = Application.Current.TryFindResource("Text") as System.Windows.Media.Brush;
-        w.BorderBrush = Application.Current.TryFindResource("LineBright") as System.Windows.Media.Brush;
+        w.Background = Application.Current.TryFindResource("Bg1") as Brush;
+        w.Foreground = Application.Current.TryFindResource("Text") as Brush;
+        w.BorderBrush = Application.Current.TryFindResource("LineBright") as Brush;
         w.CompletionList.ListBox.Background = w.Background;
         w.CompletionList.ListBox.Foreground = w.Foreground;
         w.CompletionList.ListBox.BorderThickness = new Thickness(0);
-        if (Application.Current.TryFindResource("UiFont") is System.Windows.Media.FontFamily ff)
+        if (Application.Current.TryFindResource("UiFont") is FontFamily ff)
             w.FontFamily = ff;
         w.WindowStyle = WindowStyle.None;
         w.ResizeMode = ResizeMode.NoResize;

@@ -4,6 +4,7 @@ using ICSharpCode.AvalonEdit;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Highlighting;
 using ICSharpCode.AvalonEdit.Rendering;
+using NeoPP.Core.Lsp;
 using NeoPP.Core.MultiCursor;
 using System.Windows;
 using System.Windows.Media;
@@ -78,7 +79,7 @@ public sealed class HighlightRenderer : IBackgroundRenderer {
         var accent = (Application.Current.TryFindResource("AccentColor") as Color?) ?? Colors.Cyan;
         var c3     = (Application.Current.TryFindResource("Accent3Color") as Color?) ?? Colors.Magenta;
         var c2     = (Application.Current.TryFindResource("Accent2Color") as Color?) ?? Colors.MediumPurple;
-        var bmCol = Brush(Color.FromArgb(40, c2.R, c2.G, c2.B));
+        var bookmark = Brush(Color.FromArgb(40, c2.R, c2.G, c2.B));
         var mark  = Brush(Color.FromArgb(90, c3.R, c3.G, c3.B));
         var match = Brush(Color.FromArgb(45, accent.R, accent.G, accent.B));
         var doc   = textView.Document;
@@ -88,7 +89,7 @@ public sealed class HighlightRenderer : IBackgroundRenderer {
                 var top = vl.VisualTop - textView.ScrollOffset.Y;
                 // The band starts at view X 0 and adds HorizontalOffset to its width. A separate
                 // 3px bar marks the left edge.
-                dc.DrawRectangle(bmCol, null, new Rect(0, top, textView.ActualWidth + textView.HorizontalOffset, vl.Height));
+                dc.DrawRectangle(bookmark, null, new Rect(0, top, textView.ActualWidth + textView.HorizontalOffset, vl.Height));
                 dc.DrawRectangle(Brush(c2), null, new Rect(0, top, 3, vl.Height));
             }
         }
@@ -120,7 +121,7 @@ public sealed class HighlightRenderer : IBackgroundRenderer {
 /// language-server diagnostics. Items are (startOffset, endOffset, severity, message).
 /// </summary>
 public sealed class DiagnosticRenderer : IBackgroundRenderer {
-    public List<(int Start, int End, NeoPP.Core.Lsp.DiagnosticSeverity Severity, string Message)> Items { get; } = [];
+    public List<(int Start, int End, DiagnosticSeverity Severity, string Message)> Items { get; } = [];
 
     /// <summary>
     /// The Selection layer draws the underlines above the selection background.
@@ -137,9 +138,9 @@ public sealed class DiagnosticRenderer : IBackgroundRenderer {
             // built.
             if (end < from || start > to || start > doc.TextLength) continue;
             var col = sev switch {
-                NeoPP.Core.Lsp.DiagnosticSeverity.Error   => Color.FromRgb(0xFF, 0x4D, 0x6D),
-                NeoPP.Core.Lsp.DiagnosticSeverity.Warning => Color.FromRgb(0xFF, 0xC2, 0x4D),
-                _                                          => Color.FromRgb(0x4D, 0x9C, 0xFF),
+                DiagnosticSeverity.Error   => Color.FromRgb(0xFF, 0x4D, 0x6D),
+                DiagnosticSeverity.Warning => Color.FromRgb(0xFF, 0xC2, 0x4D),
+                _                          => Color.FromRgb(0x4D, 0x9C, 0xFF),
             };
             var pen = new Pen(new SolidColorBrush(col), 1.2); pen.Freeze();
             // Zero-length diagnostics are widened to one character and clamped to the text.

@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Windows;
+using System.Windows.Media;
 using System.Xml;
 using ICSharpCode.AvalonEdit.Highlighting;
 using ICSharpCode.AvalonEdit.Highlighting.Xshd;
@@ -84,7 +86,7 @@ namespace NeoPP.Editor
             }
         }
 
-        private static System.Windows.Media.Color? Pick(string name, Palette p)
+        private static Color? Pick(string name, Palette p)
         {
             var n = name.ToLowerInvariant();
             if (n.Contains("comment") || n.Contains("doc")) return p.Comment;
@@ -103,42 +105,42 @@ namespace NeoPP.Editor
 
         private sealed class Palette
         {
-            private static System.Windows.Media.Color Res(string key, string fallback)
+            private static Color Res(string key, string fallback)
             {
                 // Only a resource that is a Color is used. A missing resource, a brush, or no
                 // running application falls back to the hex value.
-                var v = System.Windows.Application.Current?.TryFindResource(key);
-                return v is System.Windows.Media.Color c ? c
-                    : (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(fallback);
+                var v = Application.Current?.TryFindResource(key);
+                return v is Color c ? c
+                    : (Color)ColorConverter.ConvertFromString(fallback);
             }
 
-            public readonly System.Windows.Media.Color Comment = Res("TextMuteColor", "#5E7092");
+            public readonly Color Comment = Res("TextMuteColor", "#5E7092");
             /// <summary>
             /// String and Variable stay fixed whatever the theme.
             /// </summary>
-            public readonly System.Windows.Media.Color String = System.Windows.Media.Color.FromRgb(0xFF, 0xB8, 0x6C);
-            public readonly System.Windows.Media.Color Keyword = Res("AccentColor", "#00E5FF");
-            public readonly System.Windows.Media.Color Type = Res("Accent2Color", "#7C4DFF");
-            public readonly System.Windows.Media.Color Number = Res("Accent3Color", "#FF2BD6");
-            public readonly System.Windows.Media.Color Function = Res("SuccessColor", "#2BFFA3");
-            public readonly System.Windows.Media.Color Preprocessor = Res("WarningColor", "#FFC24D");
-            public readonly System.Windows.Media.Color Variable = System.Windows.Media.Color.FromRgb(0x4D, 0x9C, 0xFF);
-            public readonly System.Windows.Media.Color Text = Res("TextColor", "#E6EDF7");
+            public readonly Color String = Color.FromRgb(0xFF, 0xB8, 0x6C);
+            public readonly Color Keyword = Res("AccentColor", "#00E5FF");
+            public readonly Color Type = Res("Accent2Color", "#7C4DFF");
+            public readonly Color Number = Res("Accent3Color", "#FF2BD6");
+            public readonly Color Function = Res("SuccessColor", "#2BFFA3");
+            public readonly Color Preprocessor = Res("WarningColor", "#FFC24D");
+            public readonly Color Variable = Color.FromRgb(0x4D, 0x9C, 0xFF);
+            public readonly Color Text = Res("TextColor", "#E6EDF7");
         }
 
         /// <summary>
         /// This is a weighted sum of the raw channel bytes scaled to 0..1. White gives 1.0 and
         /// black gives 0.
         /// </summary>
-        private static double Luminance(System.Windows.Media.Color c) =>
+        private static double Luminance(Color c) =>
             (0.2126 * c.R + 0.7152 * c.G + 0.0722 * c.B) / 255.0;
 
         /// <summary>
         /// Each channel moves 55% of the way towards 255 and is truncated, so it never exceeds 255.
         /// (100, 50, 0) becomes (185, 162, 140).
         /// </summary>
-        private static System.Windows.Media.Color Lighten(System.Windows.Media.Color c) =>
-            System.Windows.Media.Color.FromRgb(
+        private static Color Lighten(Color c) =>
+            Color.FromRgb(
                 (byte)(c.R + (255 - c.R) * 0.55),
                 (byte)(c.G + (255 - c.G) * 0.55),
                 (byte)(c.B + (255 - c.B) * 0.55));
